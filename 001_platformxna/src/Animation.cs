@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Storage;
 
-using platform_xna.AnimationDataTypes;
+using AnimationDataTypes;
 
 namespace platform_xna
 {

@@ -8,6 +8,7 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
+using antipole;
 
 namespace platform_xna
 {
@@ -65,7 +66,7 @@ namespace platform_xna
         {
  	        base.Init(room);
 
-            m_BoundingBox = new BoundingBox(0, 0, TileX, DefaultHeight);
+            m_BoundingBox = new BoundingBox(0, 0, Room.TILE_SIZE, DefaultHeight);
             m_VX = m_VY = 0.0f;
             m_AX = m_AY = 0.0f;
             m_Floating = true;

@@ -129,7 +129,7 @@ namespace platform_xna
 			}
 
 			GetState();
-			State state = UpdatePhysics();
+			ObjectState state = UpdatePhysics();
 			SetState( state );
 
 			if (m_TimeToLive > 0)

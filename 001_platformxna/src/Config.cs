@@ -5,6 +5,9 @@ namespace platform_xna
 {
     class Config
     {
+        public const int ScreenWidth = 1280;
+        public const int ScreenHeight = 720;
+
         // Player
         public static float WalkSpeed;
         public static float PlayerAccel;

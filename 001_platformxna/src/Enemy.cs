@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using System.Diagnostics;
+using antipole;
 namespace platform_xna
 {
     public class Enemy : GameObject, IPoolable
@@ -4097,7 +4098,7 @@ namespace platform_xna
             {
                 if (m_AIStates[m_currStateIndex].Recoil)
                 {
-                    if (((Projectile)obj).GetProjectileType() == ProjectileFactory.ProjectileType.BULLET)
+                    if (((Projectile)obj).GetProjectileType() == Projectile.ProjectileType.PlayerShot)
                     {
                         float force = 0.0f;
                         if (obj.m_VX > 0)

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using AnimationDataTypes;
-using IrisFramework;
 
 namespace platform_xna
 {
@@ -21,6 +20,9 @@ namespace platform_xna
         SpriteBatch spriteBatch;
         GameMode currentMode;
         GameMode newMode;
+
+        public const int ScreenWidth = 1280;
+        public const int ScreenHeight = 720;
 
         public static Game1 instance;
         public static Settings ObjectSettings;

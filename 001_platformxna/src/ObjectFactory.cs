@@ -1,4 +1,5 @@
 using System;
+using antipole;
 
 namespace platform_xna
 {

@@ -207,7 +207,7 @@ namespace platform_xna
 
 		public void SetText(string label)
 		{
-            GameText.TextOptions opt;
+            GameText.TextOptions opt = new GameText.TextOptions();
 		    opt.font = "MenuFont";
             // This bounds value is always replaced below once the final position is known.
             opt.bounds = new Rectangle(0,540,1280,ButtonHeight);

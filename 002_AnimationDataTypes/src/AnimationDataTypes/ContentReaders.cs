@@ -9,11 +9,11 @@ using AnimationDataTypes;
 /// pipeline's writer; a value outside the listed members is kept as-is.
 /// </summary>
 public enum CollisionType {
-    CT_NONE,
-    CT_SOLID,
-    CT_SLOPE_45_UP,
-    CT_SLOPE_45_DOWN,
-    CT_SPIKE
+    None,
+    Wall,
+    DiagonalUpRight,
+    DiagonalDownRight,
+    Spike
 }
 /// <summary>
 /// One map cell; a level stores width * height of these in one flat array.
