@@ -45,30 +45,105 @@ namespace platform_xna.Tests
             m_Script = script(this).GetEnumerator();
         }
 
+        static int s_ChildRun = -1, s_RunCount;
+        static string s_ChildFolder;
+        static readonly Dictionary<MethodBase, int> s_ParentRuns = new Dictionary<MethodBase, int>();
+
         /// <summary>
-        /// Starts the game in the built game's folder with a fresh save folder (unless one is
-        /// given), runs the script (each yielded number is frames to wait) and returns when the
-        /// script ends.
+        /// Child process entry: runs one game of a test (the game keeps static caches tied to its
+        /// graphics device, so every game runs in a fresh process).
+        /// Arguments: test type, test method, which Run call of the method, save folder.
         /// </summary>
+        public static int Main(string[] args)
+        {
+            s_ChildRun = int.Parse(args[2]);
+            s_ChildFolder = args[3];
+            Type type = Type.GetType(args[0]);
+            try
+            {
+                type.GetMethod(args[1]).Invoke(Activator.CreateInstance(type), null);
+            }
+            catch (TargetInvocationException e)
+            {
+                Console.Error.WriteLine(e.InnerException);
+                return 1;
+            }
+            Console.Error.WriteLine("no such run");
+            return 2;
+        }
+
+        /// <summary>
+        /// Starts the game in a fresh process, in the built game's folder, with a fresh save folder
+        /// unless one is given, runs the script (each yielded number is frames to wait) and returns
+        /// when the script ends. Assertions on game state belong inside the script.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Run(Func<GameDriver, IEnumerable<int>> script, string saveFolder = null)
         {
+            if (s_ChildRun < 0)
+            {
+                MethodBase test = new System.Diagnostics.StackFrame(1).GetMethod();
+                int index;
+                s_ParentRuns.TryGetValue(test, out index);
+                s_ParentRuns[test] = index + 1;
+                RunChild(test, index, saveFolder ?? NewSaveFolder());
+                return;
+            }
+            if (s_RunCount++ != s_ChildRun)
+            {
+                return;
+            }
+
             Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(Game1).Assembly.Location));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", saveFolder ?? NewSaveFolder());
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", s_ChildFolder);
             using (Game1 game = new Game1())
             {
                 GameDriver driver = new GameDriver(game, script);
+                game.IsFixedTimeStep = false;
                 game.Components.Add(driver);
                 game.Run();
+                if (driver.Failure == null && driver.Frame >= FrameLimit)
+                {
+                    driver.Failure = new Exception("the script did not finish");
+                }
                 if (driver.Failure != null)
                 {
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(driver.Failure).Throw();
+                    Console.Error.WriteLine(driver.Failure);
+                    Environment.Exit(1);
                 }
-                Assert.True(driver.Frame < FrameLimit, "the script did not finish");
+            }
+            Environment.Exit(0);
+        }
+
+        static void RunChild(MethodBase test, int index, string folder)
+        {
+            System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("dotnet");
+            start.ArgumentList.Add(typeof(GameDriver).Assembly.Location);
+            start.ArgumentList.Add(test.DeclaringType.AssemblyQualifiedName);
+            start.ArgumentList.Add(test.Name);
+            start.ArgumentList.Add(index.ToString());
+            start.ArgumentList.Add(folder);
+            start.RedirectStandardError = true;
+            start.RedirectStandardOutput = true;
+            using (System.Diagnostics.Process child = System.Diagnostics.Process.Start(start))
+            {
+                System.Threading.Tasks.Task<string> output = child.StandardOutput.ReadToEndAsync();
+                string errors = child.StandardError.ReadToEnd();
+                if (!child.WaitForExit(300000))
+                {
+                    child.Kill(true);
+                }
+                Assert.True(child.HasExited && child.ExitCode == 0, test.Name + " run " + index + ":\n" + errors + output.Result);
             }
         }
 
+        /// <summary>A save folder of its own; in the game's process, the one the test was given.</summary>
         public static string NewSaveFolder()
         {
+            if (s_ChildRun >= 0)
+            {
+                return s_ChildFolder;
+            }
             string folder = Path.Combine(Path.GetTempPath(), "platform_xna_tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
@@ -136,6 +211,41 @@ namespace platform_xna.Tests
         public GameMode Mode
         {
             get { return (GameMode)typeof(Game1).GetField("currentMode", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game); }
+        }
+
+        /// <summary>Waits for the title's "press start" prompt, presses Start and waits for the main menu.</summary>
+        public IEnumerable<int> StartAtTitle()
+        {
+            while (!(Mode is TitleScreen) || Field<object>(Mode, "m_State").ToString() != "PressStart") yield return 1;
+            Tap(Pad.Start);
+            while (!MenuReady()) yield return 1;
+        }
+
+        bool MenuReady()
+        {
+            return Mode is TitleScreen && Field<object>(Mode, "m_State").ToString() == "Menu"
+                && Field<object>(Mode, "m_CurrentMenu") != null && !Field<bool>(Mode, "m_MenuFading") && Field<int>(Mode, "m_MenuPos") >= 0;
+        }
+
+        /// <summary>Waits for the title menu, moves to the item with this action and accepts it.</summary>
+        public IEnumerable<int> Choose(string action)
+        {
+            while (!MenuReady()) yield return 1;
+            System.Collections.IList items = Field<System.Collections.IList>(Field<object>(Mode, "m_CurrentMenu"), "items");
+            int target = 0;
+            while (Field<string>(items[target], "action") != action) target++;
+            while (Field<int>(Mode, "m_MenuPos") != target)
+            {
+                Tap(Pad.Down);
+                yield return 6;
+            }
+            Tap(Pad.A);
+            yield return 6;
+        }
+
+        public string MenuName
+        {
+            get { return MenuReady() ? Field<string>(Field<object>(Mode, "m_CurrentMenu"), "name") : null; }
         }
 
         public static T Field<T>(object obj, string name)

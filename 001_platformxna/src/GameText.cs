@@ -61,7 +61,6 @@ namespace platform_xna
             foreach (string line in m_Lines)
             {
                 width = Math.Max(width, m_Font.MeasureString(line).X);
-                m_NumChars += line.Length;
             }
             m_Bounds.Width = (int)width;
             m_Bounds.Height = m_Font.LineSpacing * m_Lines.Count;
@@ -76,6 +75,8 @@ namespace platform_xna
                 m_Bounds.Y += (options.bounds.Height - m_Bounds.Height) / 2;
             }
 
+            // Each line break, wrapped or "\n", takes one character of the text.
+            m_NumChars = text.Length;
             m_ShownChars = options.typewriter ? 0 : m_NumChars;
         }
 
@@ -118,7 +119,7 @@ namespace platform_xna
             for (int i = 0; i < m_Lines.Count && chars > 0; i++)
             {
                 string line = m_Lines[i].Length > chars ? m_Lines[i].Substring(0, chars) : m_Lines[i];
-                chars -= line.Length;
+                chars -= line.Length + 1;
                 Vector2 pos = new Vector2(m_Bounds.X + m_LineOffsets[i], m_Bounds.Y + i * m_Font.LineSpacing);
                 spriteBatch.DrawString(m_Font, line, pos, m_Options.color);
             }

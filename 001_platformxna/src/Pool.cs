@@ -30,10 +30,7 @@ namespace platform_xna
 
         public void ReleaseObject(T obj)
         {
-            if (!m_Free.Contains(obj))
-            {
-                m_Free.Push(obj);
-            }
+            m_Free.Push(obj);
         }
     }
 }
