@@ -67,7 +67,11 @@ namespace platform_xna.Tests
             IEnumerable<int> Script(GameDriver d)
             {
                 foreach (int f in NewGame(d)) yield return f;
-                while (!(d.Mode is MainGame)) yield return 1;
+                while (!(d.Mode is MainGame))
+                {
+                    if (d.Mode is LevelIntro) d.Tap(Pad.A);
+                    yield return 10;
+                }
                 MainGame game = (MainGame)d.Mode;
                 for (int i = 0; i < 240 || game.IsPaused(); i++)
                 {
