@@ -42,8 +42,12 @@ namespace platform_xna.Tests
 
         GameDriver(Game game, Func<GameDriver, IEnumerable<int>> script) : base(game)
         {
+            Current = this;
             m_Script = script(this).GetEnumerator();
         }
+
+        /// <summary>The driver of the game running in this process.</summary>
+        public static GameDriver Current { get; private set; }
 
         static int s_ChildRun = -1, s_RunCount;
         static string s_ChildFolder;

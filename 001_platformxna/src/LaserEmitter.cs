@@ -161,11 +161,11 @@ namespace platform_xna
                     {
                         // Extends the box by one tile past the receiver's X, so the receiver's
                         // tile is covered too.
-                        m_BoundingBox.x2 = m_Other.m_X + 31;
+                        m_BoundingBox.x2 = m_Other.m_X - m_X + 31;
                     }
                     else if (m_Direction == Direction.Up)
                     {
-                        m_BoundingBox.y2 = m_Other.m_Y + 31;
+                        m_BoundingBox.y2 = m_Other.m_Y - m_Y + 31;
                     }
                 }
             }
