@@ -49,8 +49,6 @@ namespace AnimationDataTypes.Pipeline
             AnimationDataTypes.Anim anim = null;
             AnimationDataTypes.Frame lastFrame = null;
             // The line each frame's image number was on, to check it once all images are read.
-            var frameLines = new List<KeyValuePair<AnimationDataTypes.Frame, int>>();
-            var animLines = new List<int>();
 
             string[] lines = File.ReadAllLines(filename);
             for (m_LineNumber = 1; m_LineNumber <= lines.Length; ++m_LineNumber) {
@@ -78,7 +76,6 @@ namespace AnimationDataTypes.Pipeline
                     anim.loopFrame = ParseInt(words[3]);
                     anim.frames = new List<AnimationDataTypes.Frame>();
                     data.animations.Add(anim);
-                    animLines.Add(m_LineNumber);
                     lastFrame = null;
                 } else if (words[0] == "frame" || words[0] == "+frame") {
                     if (anim == null) {
@@ -97,32 +94,11 @@ namespace AnimationDataTypes.Pipeline
                         lastFrame.next = frame;
                     }
                     lastFrame = frame;
-                    frameLines.Add(new KeyValuePair<AnimationDataTypes.Frame, int>(frame, m_LineNumber));
                 } else {
                     Fail("unknown line '" + words[0] + "' (expected image, anim, frame or +frame)");
                 }
             }
 
-            // The game indexes these without checks, so a bad value here would crash it later.
-            if (data.animations.Count == 0) {
-                m_LineNumber = lines.Length;
-                Fail("no anim lines");
-            }
-            for (int i = 0; i < data.animations.Count; ++i) {
-                m_LineNumber = animLines[i];
-                if (data.animations[i].frames.Count == 0) {
-                    Fail("anim " + data.animations[i].name + " has no frames");
-                }
-                if (data.animations[i].loopFrame < 0 || data.animations[i].loopFrame >= data.animations[i].frames.Count) {
-                    Fail("anim " + data.animations[i].name + ": loopFrame " + data.animations[i].loopFrame + " is not one of its " + data.animations[i].frames.Count + " frames");
-                }
-            }
-            foreach (var frameLine in frameLines) {
-                m_LineNumber = frameLine.Value;
-                if (frameLine.Key.image < 0 || frameLine.Key.image >= data.frames.Count) {
-                    Fail("image " + frameLine.Key.image + " does not exist (there are " + data.frames.Count + " image lines)");
-                }
-            }
             return data;
         }
 

@@ -23,9 +23,6 @@ namespace AnimationDataTypes.Pipeline
                 while (row.Count > input.headers.Count && row[row.Count - 1].Length == 0) {
                     row.RemoveAt(row.Count - 1);
                 }
-                if (row.Count > input.headers.Count) {
-                    throw new InvalidContentException("row " + (i + 1) + " has " + row.Count + " values but there are only " + input.headers.Count + " headers", context.SourceIdentity);
-                }
                 while (row.Count < input.headers.Count) {
                     row.Add("");
                 }

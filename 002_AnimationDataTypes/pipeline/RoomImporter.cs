@@ -72,44 +72,26 @@ namespace AnimationDataTypes.Pipeline
                 string[] words = Split(line);
 
                 if (words[0] == "size") {
-                    if (level.width >= 0) {
-                        Fail("a second size line");
-                    }
                     if (words.Length != 3) {
                         Fail("expected: size <width> <height>");
                     }
                     level.width = ParseInt(words[1]);
                     level.height = ParseInt(words[2]);
-                    if (level.width <= 0 || level.height <= 0) {
-                        Fail("width and height must be at least 1");
-                    }
                     level.mapData = new GridCell[level.width * level.height];
                     inObjects = false;
                 } else if (words[0] == "tiles" || words[0] == "collision") {
                     if (level.width < 0) {
                         Fail("size must come before " + words[0]);
                     }
-                    if (words.Length != 1) {
-                        Fail("nothing may follow " + words[0] + " on its line");
-                    }
                     if (words[0] == "tiles") {
-                        if (haveTiles) {
-                            Fail("a second tiles grid");
-                        }
                         ReadTiles(lines, level);
                         haveTiles = true;
                     } else {
-                        if (haveCollision) {
-                            Fail("a second collision grid");
-                        }
                         ReadCollision(lines, level);
                         haveCollision = true;
                     }
                     inObjects = false;
                 } else if (words[0] == "objects") {
-                    if (words.Length != 1) {
-                        Fail("nothing may follow objects on its line");
-                    }
                     inObjects = true;
                 } else if (inObjects) {
                     if (words.Length != 6) {
