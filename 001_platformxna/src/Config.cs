@@ -5,8 +5,8 @@ namespace platform_xna
 {
     class Config
     {
-        public const int ScreenWidth = 1280;
-        public const int ScreenHeight = 720;
+        public const int ScreenWidth = MainGame.SCREEN_WIDTH;
+        public const int ScreenHeight = MainGame.SCREEN_HEIGHT;
 
         // Player
         public static float WalkSpeed;

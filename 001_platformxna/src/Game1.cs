@@ -21,8 +21,8 @@ namespace platform_xna
         GameMode currentMode;
         GameMode newMode;
 
-        public const int ScreenWidth = 1280;
-        public const int ScreenHeight = 720;
+        public const int ScreenWidth = MainGame.SCREEN_WIDTH;
+        public const int ScreenHeight = MainGame.SCREEN_HEIGHT;
 
         public static Game1 instance;
         public static Settings ObjectSettings;
