@@ -34,11 +34,8 @@ using Microsoft.Xna.Framework.Content.Pipeline;
 namespace AnimationDataTypes.Pipeline
 {
     [ContentImporter(".anim", DisplayName = "Animation Importer", DefaultProcessor = "PassThroughProcessor")]
-    public class AnimationImporter : ContentImporter<AnimationDataTypes.AnimationData>
+    public class AnimationImporter : LineImporter<AnimationDataTypes.AnimationData>
     {
-        private string m_Filename;
-        private int m_LineNumber;
-
         public override AnimationDataTypes.AnimationData Import(string filename, ContentImporterContext context)
         {
             m_Filename = filename;
@@ -48,7 +45,6 @@ namespace AnimationDataTypes.Pipeline
 
             AnimationDataTypes.Anim anim = null;
             AnimationDataTypes.Frame lastFrame = null;
-            // The line each frame's image number was on, to check it once all images are read.
 
             string[] lines = File.ReadAllLines(filename);
             for (m_LineNumber = 1; m_LineNumber <= lines.Length; ++m_LineNumber) {
@@ -56,7 +52,7 @@ namespace AnimationDataTypes.Pipeline
                 if (line.Length == 0 || line.StartsWith("#")) {
                     continue;
                 }
-                string[] words = line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] words = Split(line);
 
                 if (words[0] == "image") {
                     if (words.Length != 3) {
@@ -123,15 +119,6 @@ namespace AnimationDataTypes.Pipeline
             return frame;
         }
 
-        private int ParseInt(string word)
-        {
-            int value;
-            if (!int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out value)) {
-                Fail("'" + word + "' is not an integer");
-            }
-            return value;
-        }
-
         private float ParseFloat(string word)
         {
             float value;
@@ -150,13 +137,6 @@ namespace AnimationDataTypes.Pipeline
                 Fail("'" + word + "' is not true or false");
             }
             return false;
-        }
-
-        private void Fail(string message)
-        {
-            // mgcb prints the file and line from the identity: "file(line): message".
-            throw new InvalidContentException(message,
-                new ContentIdentity(m_Filename, "AnimationImporter", m_LineNumber.ToString()));
         }
     }
 }

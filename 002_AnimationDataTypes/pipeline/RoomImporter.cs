@@ -48,11 +48,8 @@ using Microsoft.Xna.Framework.Content.Pipeline;
 namespace AnimationDataTypes.Pipeline
 {
     [ContentImporter(".room", DisplayName = "Room Importer", DefaultProcessor = "PassThroughProcessor")]
-    public class RoomImporter : ContentImporter<LevelData>
+    public class RoomImporter : LineImporter<LevelData>
     {
-        private string m_Filename;
-        private int m_LineNumber;
-
         public override LevelData Import(string filename, ContentImporterContext context)
         {
             m_Filename = filename;
@@ -165,27 +162,6 @@ namespace AnimationDataTypes.Pipeline
                 Fail("the file ends inside the " + grid + " grid");
             }
             return lines[m_LineNumber - 1];
-        }
-
-        private static string[] Split(string line)
-        {
-            return line.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        private int ParseInt(string word)
-        {
-            int value;
-            if (!int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out value)) {
-                Fail("'" + word + "' is not an integer");
-            }
-            return value;
-        }
-
-        private void Fail(string message)
-        {
-            // mgcb prints the file and line from the identity: "file(line): message".
-            throw new InvalidContentException(message,
-                new ContentIdentity(m_Filename, "RoomImporter", m_LineNumber.ToString()));
         }
     }
 }
