@@ -14,7 +14,7 @@ namespace platform_xna.Tests
     public class WorldTests
     {
         [Fact]
-        public void AWalkerHurtsThePlayerAndTwoShotsKillIt()
+        public void AWalkerHurtsThePlayerAndTwoShotsKillItDroppingHealth()
         {
             int health = 0, kills = 0;
             Enemy walker = null;
@@ -24,8 +24,23 @@ namespace platform_xna.Tests
                 Do(() => walker = All<Enemy>().Single()),
                 ShootUntil(() => walker.GetHealth() < 2),
                 Do(() => Assert.Contains(walker, All<Enemy>())),
+                Do(() => SetDropRate(walker, 100)),
                 ShootUntil(() => !All<Enemy>().Any()),
-                Do(() => Assert.Equal(kills + 1, Var("player_kills")))));
+                Do(() => Assert.Equal(kills + 1, Var("player_kills"))),
+                Until(() => All<CollectibleItem>().Any(), 10, "the drop"),
+                Do(() => Assert.Contains(All<CollectibleItem>(), i => F<object>(i, "m_Type").ToString() == "HealthRefill"))));
+        }
+
+        /// <summary>The drop is random at the shipped rate; a rate of 100 makes it certain.</summary>
+        static void SetDropRate(Enemy enemy, float rate)
+        {
+            System.Array states = F<System.Array>(enemy, "m_AIStates");
+            for (int i = 0; i < states.Length; i++)
+            {
+                object state = states.GetValue(i);
+                state.GetType().GetField("DropRate").SetValue(state, rate);
+                states.SetValue(state, i);
+            }
         }
 
         [Fact]
