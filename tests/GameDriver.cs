@@ -69,8 +69,9 @@ namespace platform_xna.Tests
             }
             catch (TargetInvocationException e)
             {
+                // Exits at once: after a crash the game's storage thread would keep the process alive.
                 Console.Error.WriteLine(e.InnerException);
-                return 1;
+                Environment.Exit(1);
             }
             Console.Error.WriteLine("no such run");
             return 2;

@@ -40,6 +40,17 @@ namespace platform_xna.Tests
         static IEnumerable<int> Hall() => Start(1, "intro1/hall", SP.NewGame);
 
         [Fact]
+        public void TheRopeIntroPlaysOnceAndNotAgainAfterADeathInTheFirstRoom()
+        {
+            GameDriver.Run(d => Seq(Entrance(), RunTo(270), Jump(), Land(), Hold(Pad.Right),
+                Until(() => P.IsDying(), 900, "die on the spike"), Release(Pad.Right), WaitForPlay(), Do(() =>
+                {
+                    Assert.Equal("intro1/entrance", RoomName);
+                    Assert.False(P.IsRepelling() || F<bool>(P, "m_ShowMovementMessage"));
+                })));
+        }
+
+        [Fact]
         public void ThePlayerRunsAndJumpsOverTheLedge()
         {
             float speed = 0, top = 671;
@@ -56,6 +67,7 @@ namespace platform_xna.Tests
                 Do(() => Assert.True(!P.m_VFlip && Y == 671 && P.GetGravityMeter() == GameState.MaxEnergy)),
                 Release(Pad.RightShoulder), RunTo(300), Jump(), Land(), RunTo(560), Stop(),
                 Do(() => Assert.True(GameState.HasGravityFlip)), Hold(Pad.RightShoulder),
+                Until(() => F<Animation>(P, "m_Animation").GetAnimationName() == "flip", 30, "the flip animation"),
                 Until(() => P.m_VFlip && Y < 500, 90, "fall upwards"),
                 Do(() => Assert.True(P.GetGravityMeter() < GameState.MaxEnergy))));
         }

@@ -57,6 +57,36 @@ namespace platform_xna.Tests
             }
         }
 
+        /// <summary>A save item whose data cannot be written.</summary>
+        public class UnwritableItem : ISavable
+        {
+            public int Data { get { throw new System.InvalidOperationException(); } set { } }
+            public string GetSaveName() { return "Unwritable"; }
+            public void UpdateSaveData() { }
+            public void InitSaveData() { }
+            public void LoadSaveData(ISavable loaded) { }
+        }
+
+        [Fact]
+        public void AnItemThatFailsToSaveKeepsItsOldFileAndTellsThePlayer()
+        {
+            string folder = GameDriver.NewSaveFolder();
+            File.WriteAllText(SaveFile(folder, "Unwritable"), "old");
+            GameDriver.Run(d => Script(d), folder);
+            Assert.Equal("old", File.ReadAllText(SaveFile(folder, "Unwritable")));
+
+            IEnumerable<int> Script(GameDriver d)
+            {
+                foreach (int f in d.StartAtTitle()) yield return f;
+                Storage.AddSaveItem(new UnwritableItem());
+                Storage.RequestSave();
+                for (int i = 0; i < 300 && !Game1.ErrorMessage.IsActive(); i++) yield return 1;
+                Assert.True(Game1.ErrorMessage.IsActive(), "no save error shown");
+                Assert.Equal(Properties.Resources.save_error,
+                    GameDriver.Field<Queue<string>>(Game1.ErrorMessage, "m_Messages").Peek());
+            }
+        }
+
         [Fact]
         public void TrialContinuesAtLevelThreeAtMost()
         {

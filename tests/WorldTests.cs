@@ -44,6 +44,35 @@ namespace platform_xna.Tests
         }
 
         [Fact]
+        public void APopOfMoreStatesThanAreStackedKillsTheEnemy()
+        {
+            Enemy walker = null;
+            GameDriver.Run(d => Seq(Start(2), Do(() =>
+                {
+                    walker = All<Enemy>().Single();
+                    Assert.Equal(0, F<int>(walker, "m_currStateIndex"));
+                    typeof(Enemy).GetField("m_ChangingAI", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .SetValue(walker, PopThought(1));
+                }),
+                Until(() => F<bool>(walker, "m_dying") || !All<Enemy>().Contains(walker), 10, "the enemy dies")));
+        }
+
+        /// <summary>A settings row's next_ai "pop&lt;n&gt;" as Enemy reads it: one thought, popping n states.</summary>
+        static object PopThought(int n)
+        {
+            const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic;
+            Type thought = typeof(Enemy).GetNestedType("Thought", Private);
+            object pop = Activator.CreateInstance(thought);
+            thought.GetField("how").SetValue(pop, Enum.Parse(typeof(Enemy).GetNestedType("AIVal", Private), "POP"));
+            thought.GetField("newAI").SetValue(pop, n);
+            IList thoughts = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(thought));
+            thoughts.Add(pop);
+            object next = Activator.CreateInstance(typeof(Enemy).GetNestedType("NextAI", Private), true);
+            next.GetType().GetField("Thoughts").SetValue(next, thoughts);
+            return next;
+        }
+
+        [Fact]
         public void LavaKillsAWalkerAsAnEnviroKillAndKillsThePlayer()
         {
             int kills = 0;
@@ -71,6 +100,42 @@ namespace platform_xna.Tests
                     Assert.True(beam.IsSolid(), "the beam is lit");
                     Assert.InRange(front, beam.GetX() - 3, beam.GetX());
                 })));
+        }
+
+        [Fact]
+        public void EachLaserGatePairsWithItsOwnReceiverAndItsBeamEndsThere()
+        {
+            LaserEmitter first = null, emitter = null, receiver = null, up = null;
+            GameDriver.Run(d => Seq(Start(3), Do(() =>
+                {
+                    first = All<LaserEmitter>().Single(l => F<object>(l, "m_Direction").ToString() == "Left");
+                    up = All<LaserEmitter>().Single(l => F<object>(l, "m_Direction").ToString() == "Up");
+                    emitter = Gate(LaserEmitter.Direction.Left, 2);
+                    receiver = Gate(LaserEmitter.Direction.Right, 6);
+                }), Frames(3), Do(() =>
+                {
+                    Assert.NotNull(F<LaserEmitter>(first, "m_Other"));
+                    Assert.Same(receiver, F<LaserEmitter>(emitter, "m_Other"));
+                    Assert.Equal(4 * 32 + 31, emitter.GetBoundingBox().x2);
+                }),
+                Until(() => F<bool>(up, "m_LaserEnabled") && Main.GetRoom().GetCameraY() != 0, 200, "the vertical beam lit, the view scrolled"),
+                Wait(1), Do(() =>
+                {
+                    Rectangle strip = F<Rectangle>(up, "m_LightDrawBox");
+                    Assert.Equal((int)(F<LaserEmitter>(up, "m_Other").GetY() - Main.GetRoom().GetCameraY()) + 16, strip.Bottom, 1f);
+                })));
+
+            // A second left-right gate at row 15, placed as Room.LoadLevel places laser objects.
+            static LaserEmitter Gate(LaserEmitter.Direction dir, int x)
+            {
+                LaserEmitter laser = ObjectFactory.CreateLaserEmitter();
+                laser.Init(Main.GetRoom());
+                laser.SetPos(x * 32, 15 * 32);
+                laser.UseSettings(0);
+                laser.SetDirection(dir);
+                Main.AddObject(laser);
+                return laser;
+            }
         }
 
         static bool DoorClosed => F<bool>(All<Barrier>().Single(), "m_Closed");
@@ -108,6 +173,22 @@ namespace platform_xna.Tests
         }
 
         [Fact]
+        public void APushedCrateShovesTheCrateInFrontAlong()
+        {
+            MovableObject crate = null, next = null;
+            GameDriver.Run(d => Seq(Start(3, "level3/crates"), BreakTheTunnelCrate(), Do(() =>
+                {
+                    crate = All<MovableObject>().Single();
+                    next = ObjectFactory.CreateMovableObject();
+                    next.Init(Main.GetRoom());
+                    next.SetPos(23 * 32, 21 * 32 - 1);
+                    next.UseSettings(3030);
+                    Main.AddObject(next);
+                }), Hold(Pad.Right), Until(() => next.GetX() > 24 * 32, 300, "the crate in front moves"),
+                Do(() => Assert.True(next.GetX() - crate.GetX() >= 64, "crates overlap: " + crate.GetX() + " " + next.GetX()))));
+        }
+
+        [Fact]
         public void ThePlatformCarriesThePlayerOverThePit()
         {
             MovingObject plat = null;
@@ -129,6 +210,30 @@ namespace platform_xna.Tests
                 if (Math.Abs(P.m_VX - want) > 0.3f) D.Hold(P.m_VX < want ? Pad.Right : Pad.Left);
                 return false;
             }
+        }
+
+        [Fact]
+        public void ADirectionChangerSetsACratesSpeedOncePerContact()
+        {
+            MovableObject crate = null;
+            DirChangeObject changer = null;
+            List<float> speeds = new List<float>();
+            GameDriver.Run(d => Seq(Start(3, "level3/crates"), Do(() =>
+                {
+                    // A changer (objectsettings 3021: right 2 px/frame) on the floor beside the
+                    // pushable crate, with its object id, placed as Room.LoadLevel places one.
+                    crate = All<MovableObject>().Single(c => !c.IsDamagable());
+                    changer = ObjectFactory.CreateDirChangeObject();
+                    changer.Init(Main.GetRoom());
+                    changer.SetPos(21 * 32, 20 * 32);
+                    changer.UseSettings(3021);
+                    changer.SetID(crate.GetID());
+                    Main.AddObject(changer);
+                }),
+                Until(() => crate.m_VX > 0, 10, "the crate is sent right"),
+                Until(() => { speeds.Add(crate.m_VX); return speeds.Count == 6; }, 10),
+                Do(() => Assert.True(crate.CollisionTest(changer) && speeds.OrderByDescending(v => v).Distinct().SequenceEqual(speeds),
+                    "slowed by friction while on the changer: " + string.Join(" ", speeds)))));
         }
 
         [Fact]

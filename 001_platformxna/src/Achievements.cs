@@ -588,7 +588,7 @@ namespace platform_xna
             // The same side texture is mirrored so the right edge matches the left.
             spriteBatch.Draw(m_StatusBackingSide, sideBacking2, null, m_BackingDisplayColor, 0, Vector2.Zero, SpriteEffects.FlipHorizontally, 0);
             spriteBatch.Draw(m_StatusBacking, header, m_BackingDisplayColor);
-            spriteBatch.Draw(m_Medal, medalPosition, Color.White);
+            spriteBatch.Draw(m_Medal, medalPosition, m_DisplayColor);
 
             m_NoticeText.Draw(spriteBatch);
 

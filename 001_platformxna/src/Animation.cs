@@ -279,9 +279,9 @@ namespace platform_xna
                     pos.X += rotationpoint.X;
                     pos.Y += rotationpoint.Y;
 
-                    // Exactly one mirror reverses the apparent spin direction, so the angle is
-                    // negated; two flips act like a 180° turn and keep it.
-                    if (m_HFlip != m_VFlip) 
+                    // Exactly one mirror, the frame's own flips included, reverses the apparent
+                    // spin direction, so the angle is negated; two flips act like a 180° turn.
+                    if (localhflip != localvflip) 
                     {
                         rotation = -rotation;
                     }
@@ -319,7 +319,8 @@ namespace platform_xna
 
                     m_AltAnimation = i;
                     m_AltAnimationFrames = frames;
-                    m_Ready = true;
+                    // Drawn at the main animation's frame, so ready only once that frame exists.
+                    m_Ready = (m_FrameNumber >= 0);
                     return;
                 }
             }

@@ -140,13 +140,12 @@ namespace platform_xna
 				{
 					m_Active = false;
 					Game1.GetMainGame().RemoveObject( this );
+					return;
 				}
 			}
 
 			// Check for pickup
 			Player player = Game1.GetMainGame().GetPlayer();
-			// Pickup is checked after the item may have expired, so an item removed this frame can
-			// still be collected.
 			if (!player.IsDying() && CollisionTest( player ))
 				Collect();
 		}

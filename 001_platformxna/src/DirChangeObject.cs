@@ -31,16 +31,18 @@ namespace platform_xna
                 if (obj != this &&
                     obj.IsSolid() && 
                     this.CollisionTest(obj) &&
-                    this.GetID() == obj.GetID() && !m_ObjsProcessed.Contains(obj)) {
+                    this.GetID() == obj.GetID()) {
                     m_ObjsProcessing.Add(obj);
-                    obj.m_VX = this.m_VX;
-                    obj.m_VY = this.m_VY;
-                    obj.m_AX = this.m_AX;
-                    obj.m_AY = this.m_AY;
+                    if (!m_ObjsProcessed.Contains(obj)) {
+                        obj.m_VX = this.m_VX;
+                        obj.m_VY = this.m_VY;
+                        obj.m_AX = this.m_AX;
+                        obj.m_AY = this.m_AY;
+                    }
                 }
             }
-            // The list from this frame becomes the skip list for the next, so an object that
-            // leaves and touches again gets the values again.
+            // The objects touching this frame become the skip list for the next, so an object
+            // gets the values once a contact, and again when it leaves and touches again.
             List<GameObject> swap = m_ObjsProcessed;
             m_ObjsProcessed = m_ObjsProcessing;
             m_ObjsProcessing = swap;

@@ -989,17 +989,19 @@ namespace platform_xna
                 // is not replaced this frame.
                 if (m_AIStates[m_currStateIndex].AnimHandler.nextAnim == AnimTypes.NONE)
                 {
-                    if (anim == AnimTypes.SHOOT && m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.ALT] != "")
+                    // A shot while walking switches to the alternative animation at the same frame.
+                    if (anim == AnimTypes.SHOOT && m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.ALT] != "" &&
+                        (m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.WALK] == m_Animation.GetAnimationName() ||
+                            m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.ALT] == m_Animation.GetAnimationName()))
                     {
-                        if (m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.WALK] == m_Animation.GetAnimationName() ||
-                            m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.ALT] == m_Animation.GetAnimationName())
-                        {
-                            int frame = m_Animation.GetFrameNumber();
-                            m_Animation.SetAnimation(m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.ALT], true);
-                            m_Animation.SetFrameNumber(frame);
-                        }
+                        int frame = m_Animation.GetFrameNumber();
+                        m_Animation.SetAnimation(m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.ALT], true);
+                        m_Animation.SetFrameNumber(frame);
                     }
-                    m_Animation.SetAnimation(m_AIStates[m_currStateIndex].AnimHandler.anims[(int)anim], true);
+                    else
+                    {
+                        m_Animation.SetAnimation(m_AIStates[m_currStateIndex].AnimHandler.anims[(int)anim], true);
+                    }
                 }
                 m_ChangingAnim = false;
             }
@@ -1919,6 +1921,9 @@ namespace platform_xna
                     // Pull out the oldest recorded move note
                     x = m_AIStates[m_currStateIndex].delayedMoves[0].xDist;
                     y = m_AIStates[m_currStateIndex].delayedMoves[0].yDist;
+                    r = m_AIStates[m_currStateIndex].delayedMoves[0].rDist;
+                    rX = m_AIStates[m_currStateIndex].delayedMoves[0].rX;
+                    rY = m_AIStates[m_currStateIndex].delayedMoves[0].rY;
                     m_AIStates[m_currStateIndex].delayedMoves.RemoveAt(0);
                 }
                 else
@@ -3156,8 +3161,8 @@ namespace platform_xna
             // Handling pops - probably the hardest thing in the mod.
             if (m_ChangingAI.Thoughts[rand].how == AIVal.POP)
             {
-                // This will just crash the game eventually
-                if (m_AIStates.Length <= m_ChangingAI.Thoughts[rand].newAI)
+                // Popping more states than are stacked above the first kills the enemy.
+                if (m_currStateIndex < m_ChangingAI.Thoughts[rand].newAI)
                 {
                     this.Die();
                 }

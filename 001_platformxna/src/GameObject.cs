@@ -555,14 +555,13 @@ namespace platform_xna
                         else
                         if (down)
                         {
-                            boxFlag = (int)(nextY - m_BoundingBox.y2);
-                            // Snaps down to the row just above a 32-pixel tile boundary: -32
-                            // clears the low five bits, then 1 is subtracted. Example: nextY - y2
-                            // = 70 gives 64 - 1 = 63.
+                            boxFlag = (int)(nextY + m_BoundingBox.y2);
+                            // Snaps the bottom edge down to the row just above a 32-pixel tile
+                            // boundary: -32 clears the low five bits, then 1 is subtracted.
+                            // Example: nextY + y2 = 70 gives 64 - 1 = 63.
                             boxFlag = (boxFlag & -32) - 1;
-                            state.m_Y = boxFlag + m_BoundingBox.y2;
-                            // Together with the line above, y2 is added and then subtracted, so
-                            // the stored Y is the snapped value itself.
+                            state.m_Y = boxFlag;
+                            // Y is the bottom edge less y2, as in the upward case.
                             state.m_Y -= m_BoundingBox.y2;
                         }
                         else
@@ -1246,10 +1245,10 @@ namespace platform_xna
                             gameObject.CollisionTest(this, new Vector2(x, 0)))
                         {
                             ObjectState state = GetState();
-                            // Blocked only if rejection applies and a recursive push fails. The
-                            // recursive call tests this object again with itself as the pusher,
-                            // not the object that was hit.
-                            if (RejectCollision(ref state, gameObject) && !CanPush(x, 0, this))
+                            // Blocked only if rejection applies and the object that was hit
+                            // cannot be pushed on in turn. As in the vertical check below, an
+                            // object that can be pushed is moved here.
+                            if (RejectCollision(ref state, gameObject) && !gameObject.Push(x, 0, this))
                             {
                                 collided = true;
                                 break;

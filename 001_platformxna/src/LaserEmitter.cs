@@ -115,11 +115,10 @@ namespace platform_xna
                             if (!other.IsEmitter() &&
                              other.m_Direction == Direction.Right)
                             {
-                                // Stops the whole search, not just this candidate, as soon as a
-                                // matching receiver already has a partner.
+                                // A matching receiver that already has a partner is skipped.
                                 if (other.m_Other != null)
                                 {
-                                    return;
+                                    continue;
                                 }
                                 // Receiver must be on the same row and to the right; the nearest
                                 // one by X wins.
@@ -139,7 +138,7 @@ namespace platform_xna
                             {
                                 if (other.m_Other != null)
                                 {
-                                    return;
+                                    continue;
                                 }
                                 // Receiver must be in the same column and below; the nearest one
                                 // by Y wins.
@@ -204,7 +203,7 @@ namespace platform_xna
                     m_LightDrawBox.X = (int)pos.X + m_BeamEnd.Width;
                     // The middle strip spans from just after the start cap to the receiver's
                     // centre less one cap width, so the mirrored end cap lands there.
-                    m_LightDrawBox.Width = (int)(m_Other.m_X - m_LightDrawBox.X + 16 - m_BeamEnd.Width);
+                    m_LightDrawBox.Width = (int)(m_Other.m_X - m_Room.GetCameraX() - m_LightDrawBox.X + 16 - m_BeamEnd.Width);
                     m_LightDrawBox.Y = (int)pos.Y;
                     m_LightDrawBox.Height = m_BeamMiddle.Height;
 
@@ -225,7 +224,7 @@ namespace platform_xna
                     m_LightDrawBox.Y = (int)pos.Y + m_BeamEndVert.Height;
                     // The vertical strip runs to the receiver's centre and the flipped end cap is
                     // drawn beyond it, unlike the horizontal case.
-                    m_LightDrawBox.Height = (int)(m_Other.m_Y + 16 - m_LightDrawBox.Y);
+                    m_LightDrawBox.Height = (int)(m_Other.m_Y - m_Room.GetCameraY() + 16 - m_LightDrawBox.Y);
 
                     spriteBatch.Draw(m_BeamMiddleVert, m_LightDrawBox, null, Color.White, 0, Vector2.Zero, SpriteEffects.None, LaserDepth);
 

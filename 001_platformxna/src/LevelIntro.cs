@@ -65,6 +65,9 @@ namespace platform_xna {
 	    }
 
 	    public void ExitMode() {
+	    	if( keyClickInstance != null ) {
+	    		keyClickInstance.Dispose();
+	    	}
 	    }
 
 	    public void Update() {

@@ -186,26 +186,27 @@ namespace platform_xna {
 
         /// <summary>
         /// Frees every object this mode still holds and stops music and rumble, so nothing outlives
-        /// the mode.
+        /// the mode. An object queued for removal is freed once, from the destroy list.
         /// </summary>
         public void ExitMode() {
 
             MediaPlayer.Stop();
 
             foreach (GameObject obj in m_Objects) {
-                ObjectFactory.FreeObject(obj);
+                if (!m_DestroyObjects.Contains(obj)) ObjectFactory.FreeObject(obj);
             }
             m_Objects.Clear();
             foreach (GameObject obj in m_AddObjects) {
                 ObjectFactory.FreeObject(obj);
             }
-            m_Objects.Clear();
+            m_AddObjects.Clear();
             foreach (GameObject obj in m_DestroyObjects) {
                 ObjectFactory.FreeObject(obj);
             }
-            m_Objects.Clear();
+            m_DestroyObjects.Clear();
 
             RumbleManager.ClearRumbles();
+            spriteBatch.Dispose();
         }
 
         public void Update() {

@@ -80,13 +80,14 @@ namespace platform_xna
 			m_Enabled			= true;
 			m_EmitCounter		= 0.0f;
 			m_RandomScatter		= false;
-			SetParticleType( "normal" );
 			m_EmitTimeLimit		= false;
 			m_EmitTimeRemaining	= 0;
 			m_NumParticles		= 0;
 			m_RemoveWhenFinished= false;
 			m_Depth				= DefaultDepth;
 			m_Images			= null;
+			// Last, so the default type's images, depth and emit timer are kept.
+			SetParticleType( "normal" );
 		}
 		
 		public void SetEmitOffset( int x, int y )

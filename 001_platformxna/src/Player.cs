@@ -133,10 +133,10 @@ namespace platform_xna
             m_ShowMovementMessage = false;
 
 	        // If you are in the intro repel room, get in your super cool repel rope and fall down.
-	        if (GameState.GetLevelFile() == RepelRoomName && m_Room.GetRoomName() == RepelRoomName)
+	        if (GameState.DoRepelIntro && GameState.GetLevelFile() == RepelRoomName && m_Room.GetRoomName() == RepelRoomName)
             {
 		        m_Repelling = true;
-                // Cleared at once, so the intro flag is consumed as soon as the repel starts.
+                // Cleared at once, so the intro plays once a new game, not again on a respawn.
                 GameState.DoRepelIntro = false;
 
                 RepelRope repelRope = ObjectFactory.CreateRepelRope();
@@ -573,11 +573,11 @@ namespace platform_xna
 
 	        m_Room.SetFocus(m_X, m_Y);
 
-	        // The flip is treated as finished once m_VFlip already matches the new gravity
-	        // direction.
-	        if (doingGravityShift && m_VFlip == normalPhysics)
+	        // The flip starts when the gravity under the player reverses, so m_VFlip no longer
+	        // matches its direction.
+	        if (m_VFlip == normalPhysics)
             {
-		        doingGravityShift = false;
+		        doingGravityShift = true;
 	        }
 
 	        m_VFlip = !normalPhysics;

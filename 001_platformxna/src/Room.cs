@@ -1307,7 +1307,7 @@ namespace platform_xna
 
             try
             {
-                f = new StreamReader(filename);
+                using (f = new StreamReader(filename))
                 while (!f.EndOfStream)
                 {
                     lines.Add(f.ReadLine());

@@ -140,7 +140,10 @@ namespace platform_xna
                 {
                     if (m_LoopingData[i].name == name && m_LoopingData[i].src == src)
                     {
-                        m_LoopingData[i].instance.Pan = panValue;
+                        if (false == GameState.StereoDisabled)
+                        {
+                            m_LoopingData[i].instance.Pan = panValue;
+                        }
                         m_LoopingData[i].instance.Volume = ComputeVolume(soundData.volume, distance * soundData.distanceMult);
                         return;
                     }
@@ -255,6 +258,7 @@ namespace platform_xna
                 if (m_LoopingData[i].name == name && m_LoopingData[i].src == src)
                 {
                     m_LoopingData[i].instance.Stop();
+                    m_LoopingData[i].instance.Dispose();
                     m_LoopingData.RemoveAt(i);
                     break;
                 }
@@ -268,6 +272,7 @@ namespace platform_xna
                 if (m_LoopingData[i].src == src)
                 {
                     m_LoopingData[i].instance.Stop();
+                    m_LoopingData[i].instance.Dispose();
                     m_LoopingData.RemoveAt(i);
                     // Step back so the element moved into slot i by RemoveAt is checked too.
                     i--;

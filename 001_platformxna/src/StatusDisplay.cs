@@ -167,7 +167,7 @@ namespace platform_xna {
                 // one.
                 Int32 meterXOffset = ( meterValue + 4 ) * 4;
                 spriteBatch.Draw( m_Full, new Rectangle( (Int32)pos.X, (Int32)pos.Y, meterXOffset, m_Full.Height ), new Rectangle( 0, 0, meterXOffset, m_Full.Height ), Color.White );
-                spriteBatch.Draw( m_Empty, new Rectangle( (Int32)pos.X + meterXOffset, (Int32)pos.Y, m_Full.Width, m_Full.Height ), new Rectangle( meterXOffset, 0, m_Full.Width, m_Full.Height ), Color.White );
+                spriteBatch.Draw( m_Empty, new Rectangle( (Int32)pos.X + meterXOffset, (Int32)pos.Y, m_Full.Width - meterXOffset, m_Full.Height ), new Rectangle( meterXOffset, 0, m_Full.Width - meterXOffset, m_Full.Height ), Color.White );
             }
         }
 

@@ -339,28 +339,36 @@ namespace platform_xna
 
             StorageContainer container = OpenContainer( m_StorageDevice, m_ContainerName );
 
-            foreach (ISavable item in m_SaveItems)
+            // A failure is left to BGWorker, which flags the save error.
+            try
             {
-                Stream stream = container.OpenFile(item.GetSaveName(), FileMode.Create);
-
-                try
+                foreach (ISavable item in m_SaveItems)
                 {
+                    // Serialized before the file is replaced, so a failure keeps the old file.
+                    MemoryStream data = new MemoryStream();
                     XmlSerializer serializer = new XmlSerializer( item.GetType() );
-                    serializer.Serialize(stream, item);
-                }
-                catch
-                {}
-                finally
-                {
-                    if ( stream != null )
+                    serializer.Serialize(data, item);
+
+                    Stream stream = container.OpenFile(item.GetSaveName(), FileMode.Create);
+
+                    try
                     {
-                        stream.Close();
-                        stream.Dispose();
+                        data.WriteTo(stream);
+                    }
+                    finally
+                    {
+                        if ( stream != null )
+                        {
+                            stream.Close();
+                            stream.Dispose();
+                        }
                     }
                 }
             }
-
-            container.Dispose();
+            finally
+            {
+                container.Dispose();
+            }
             m_SavePending = false;
         }
 
@@ -385,46 +393,51 @@ namespace platform_xna
 
             bool needFix = false;
 
-            foreach (ISavable item in m_SaveItems)
+            try
             {
-                //  Try, if it exists
-                if (container.FileExists(item.GetSaveName()))
+                foreach (ISavable item in m_SaveItems)
                 {
-                    Stream stream = null;
-                    try
+                    //  Try, if it exists
+                    if (container.FileExists(item.GetSaveName()))
                     {
-                        stream = container.OpenFile(item.GetSaveName(), FileMode.Open);
-
-                        XmlSerializer serializer = new XmlSerializer(item.GetType());
-                        XmlReaderSettings readerSettings = new XmlReaderSettings();
-                        // DTDs are refused so a save file cannot expand entities while loading.
-                        readerSettings.DtdProcessing = DtdProcessing.Prohibit;
-                        ISavable loadedItem = (ISavable)serializer.Deserialize(XmlReader.Create(stream, readerSettings));
-
-                        item.LoadSaveData(loadedItem);
-                    }
-                    catch
-                    {
-                        item.InitSaveData();
-                    }
-                    finally
-                    {
-                        if (stream != null)
+                        Stream stream = null;
+                        try
                         {
-                            stream.Close();
-                            stream.Dispose();
+                            stream = container.OpenFile(item.GetSaveName(), FileMode.Open);
+
+                            XmlSerializer serializer = new XmlSerializer(item.GetType());
+                            XmlReaderSettings readerSettings = new XmlReaderSettings();
+                            // DTDs are refused so a save file cannot expand entities while loading.
+                            readerSettings.DtdProcessing = DtdProcessing.Prohibit;
+                            ISavable loadedItem = (ISavable)serializer.Deserialize(XmlReader.Create(stream, readerSettings));
+
+                            item.LoadSaveData(loadedItem);
+                        }
+                        catch
+                        {
+                            item.InitSaveData();
+                        }
+                        finally
+                        {
+                            if (stream != null)
+                            {
+                                stream.Close();
+                                stream.Dispose();
+                            }
                         }
                     }
-                }
-                else
-                {
-                    // New file.  Init
-                    item.InitSaveData();
-                    needFix = true;
+                    else
+                    {
+                        // New file.  Init
+                        item.InitSaveData();
+                        needFix = true;
+                    }
                 }
             }
-
-            container.Dispose();
+            finally
+            {
+                container.Dispose();
+            }
 
             // If files are found missing, rewrite the profile
             if (needFix)

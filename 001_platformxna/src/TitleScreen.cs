@@ -296,7 +296,7 @@ namespace platform_xna {
             }
 
             m_StarFadeStep = FadeStep.FadeIn;
-            m_StarAnimCount = StarFadeMin;
+            m_StarAnimCount = m_StarAnimCountMax = StarFadeMin;
             m_StarFrame1 = 0;
             m_StarFrame2 = 1;
 

@@ -153,7 +153,7 @@ namespace platform_xna
 		    {
                 alpha = (OrbTrackEnd - m_OrbPos) / (float)OrbFadeTime;
 		    }
-		    m_WhiteOrb.SetAlpha(alpha);
+		    m_WhiteOrb.SetAlpha(alpha * m_Alpha / 255.0f);
 
 			m_WhiteOrb.SetPos(x, y);
 			m_WhiteOrb.Update();
