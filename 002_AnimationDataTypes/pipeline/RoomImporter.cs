@@ -15,8 +15,7 @@ using Microsoft.Xna.Framework.Content.Pipeline;
 //   collision
 //       followed by exactly <height> lines of exactly <width> characters:
 //       . None (0)   # Wall (1)   / DiagonalUpRight (2)   \ DiagonalDownRight (3)   ^ Spike (4)
-//       (CollisionType in ../src; the old names were CT_NONE, CT_SOLID, CT_SLOPE_45_UP,
-//       CT_SLOPE_45_DOWN, CT_SPIKE)
+//       (CollisionType in ../src)
 //   objects
 //       followed by one object a line, until the end of the file:
 //       <type> <x> <y> <id> <timer> <settingsId>     (integers)
