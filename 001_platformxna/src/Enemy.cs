@@ -4566,7 +4566,7 @@ namespace platform_xna
                 {
                     preload.Health = 0;
                 }
-                if (pair.Value[("health_reset")] == "yes")
+                if (pair.Value["health_reset"] == "yes")
                 {
                     preload.state.HealthReset = true;
                 }
@@ -4586,15 +4586,15 @@ namespace platform_xna
                 }
                 preload.Solid = true;
                 preload.state.IsAlwaysSolid = false;
-                if (pair.Value[("solid")] == "no")
+                if (pair.Value["solid"] == "no")
                 {
                     preload.Solid = false;
                 }
-                else if (pair.Value[("solid")] == "always")
+                else if (pair.Value["solid"] == "always")
                 {
                     preload.state.IsAlwaysSolid = true;
                 }
-                if (pair.Value[("hit_enemies")] == "yes")
+                if (pair.Value["hit_enemies"] == "yes")
                 {
                     preload.state.HitEnemies = true;
                 }
@@ -4602,7 +4602,7 @@ namespace platform_xna
                 {
                     preload.state.HitEnemies = false;
                 }
-                if (pair.Value[("hit_blocks")] == "yes")
+                if (pair.Value["hit_blocks"] == "yes")
                 {
                     preload.state.HitBlocks = true;
                 }
@@ -4617,7 +4617,7 @@ namespace platform_xna
                 preload.state.Immunities.Clear();
                 // Immunity entries are "player", a single id, or an inclusive range such as "3_5",
                 // which adds 3, 4 and 5.
-                string[] impSplit = pair.Value[("immune")].Split(',');
+                string[] impSplit = pair.Value["immune"].Split(',');
                 for (int i = 0; i < impSplit.Length; i++)
                 {
                     if (impSplit[i] == "player")
@@ -4656,7 +4656,7 @@ namespace platform_xna
                     preload.state.Vulnerabilities = new List<Vuln>();
                 }
                 preload.state.Vulnerabilities.Clear();
-                string[] vulnSplit = pair.Value[("vulnerable")].Split(',');
+                string[] vulnSplit = pair.Value["vulnerable"].Split(',');
                 for (int u = 0; u < vulnSplit.Length; u++)
                 {
                     // Vulnerability entries have the form id:multiplier. A range such as "3_5:2"
@@ -4720,7 +4720,7 @@ namespace platform_xna
                 preload.state.ThroughWalls = false;
                 // no_collide also carries the recoil, walls and platform switches, besides ids and
                 // ranges.
-                string[] noSplit = pair.Value[("no_collide")].Split(',');
+                string[] noSplit = pair.Value["no_collide"].Split(',');
                 for (int i = 0; i < noSplit.Length; i++)
                 {
                     if (noSplit[i] == "player")
@@ -4765,9 +4765,9 @@ namespace platform_xna
                     }
                 }
                 // A velocity is either one value or an inclusive range "min_max", drawn at spawn.
-                if (pair.Value[("vx")].Contains("_"))
+                if (pair.Value["vx"].Contains("_"))
                 {
-                    string[] vxSplit = pair.Value[("vx")].Split('_');
+                    string[] vxSplit = pair.Value["vx"].Split('_');
                     if (!TryParseFloat(vxSplit[0], out preload.state.SettingsVXMin))
                     {
                         preload.state.SettingsVXMin = 0;
@@ -4788,9 +4788,9 @@ namespace platform_xna
                         preload.state.SettingsVXMax = preload.state.SettingsVXMin;
                     }
                 }
-                if (pair.Value[("vy")].Contains("_"))
+                if (pair.Value["vy"].Contains("_"))
                 {
-                    string[] vySplit = pair.Value[("vy")].Split('_');
+                    string[] vySplit = pair.Value["vy"].Split('_');
                     if (!TryParseFloat(vySplit[0], out preload.state.SettingsVYMin))
                     {
                         preload.state.SettingsVYMin = 0;
@@ -4811,9 +4811,9 @@ namespace platform_xna
                         preload.state.SettingsVYMax = preload.state.SettingsVYMin;
                     }
                 }
-                if (pair.Value[("vr")].Contains("_"))
+                if (pair.Value["vr"].Contains("_"))
                 {
-                    string[] vrSplit = pair.Value[("vr")].Split('_');
+                    string[] vrSplit = pair.Value["vr"].Split('_');
                     if (!TryParseFloat(vrSplit[0], out preload.state.SettingsVRMin))
                     {
                         preload.state.SettingsVRMin = 0;
@@ -4859,7 +4859,7 @@ namespace platform_xna
                 {
                     preload.state.rotOff.y = 0;
                 }
-                string overrideStr = pair.Value[("override_dir")];
+                string overrideStr = pair.Value["override_dir"];
                 switch (overrideStr)
                 {
                     case "yes":
@@ -4873,7 +4873,7 @@ namespace platform_xna
                             break;
                         }
                 }
-                string fallType = pair.Value[("fall")];
+                string fallType = pair.Value["fall"];
                 switch (fallType)
                 {
                     case "up":
@@ -4934,9 +4934,9 @@ namespace platform_xna
                         }
                 }
 
-                if (pair.Value[("relative_x")].Contains("_"))
+                if (pair.Value["relative_x"].Contains("_"))
                 {
-                    string[] xSplit = pair.Value[("relative_x")].Split('_');
+                    string[] xSplit = pair.Value["relative_x"].Split('_');
                     float x;
                     if (!TryParseFloat(xSplit[0], out x))
                     {
@@ -4959,9 +4959,9 @@ namespace platform_xna
                         preload.Offset.xMax = preload.Offset.xMin;
                     }
                 }
-                if (pair.Value[("relative_y")].Contains("_"))
+                if (pair.Value["relative_y"].Contains("_"))
                 {
-                    string[] splitStr = pair.Value[("relative_y")].Split('_');
+                    string[] splitStr = pair.Value["relative_y"].Split('_');
                     float x;
                     if (!TryParseFloat(splitStr[0], out x))
                     {
@@ -4984,7 +4984,7 @@ namespace platform_xna
                         preload.Offset.yMax = preload.Offset.yMin;
                     }
                 }
-                switch (pair.Value[("seek_player")])
+                switch (pair.Value["seek_player"])
                 {
                     case "yes":
                         {
@@ -5076,13 +5076,13 @@ namespace platform_xna
                 }
                 // According to the level editor,
                 preload.state.Reaction.reactAt *= 32;
-                ParseAI(pair.Value[("react_ai")], ref preload.state.Reaction.reactAI);
+                ParseAI(pair.Value["react_ai"], ref preload.state.Reaction.reactAI);
 
                 preload.state.Vision.blind = false;
                 preload.state.Vision.omni = false;
-                if (pair.Value[("vision")].Contains("_"))
+                if (pair.Value["vision"].Contains("_"))
                 {
-                    string[] splitStr = pair.Value[("vision")].Split('_');
+                    string[] splitStr = pair.Value["vision"].Split('_');
                     if (!TryParseFloat(splitStr[0], out preload.state.Vision.startAngle))
                     {
                         preload.state.Vision.blind = true;
@@ -5098,7 +5098,7 @@ namespace platform_xna
                 {
                     if (!pair.Value.TryParseFloat("vision", out preload.state.Vision.startAngle))
                     {
-                        switch (pair.Value[("vision")])
+                        switch (pair.Value["vision"])
                         {
                             case "all":
                             case "omni":
@@ -5149,28 +5149,28 @@ namespace platform_xna
                 preload.state.Vision.sawYou = false;
                 preload.state.Reaction.dirMod = ComparisonType.NONE;
                 // The flags combine, so "<=" reacts at or inside the distance.
-                if (pair.Value[("dist_mod")].Contains("="))
+                if (pair.Value["dist_mod"].Contains("="))
                 {
                     preload.state.Reaction.dirMod |= ComparisonType.EQUAL;
                 }
-                if (pair.Value[("dist_mod")].Contains(">"))
+                if (pair.Value["dist_mod"].Contains(">"))
                 {
                     preload.state.Reaction.dirMod |= ComparisonType.GREATER;
                 }
-                if (pair.Value[("dist_mod")].Contains("<"))
+                if (pair.Value["dist_mod"].Contains("<"))
                 {
                     preload.state.Reaction.dirMod |= ComparisonType.LESS;
                 }
-                if (pair.Value[("dist_mod")].Contains("!"))
+                if (pair.Value["dist_mod"].Contains("!"))
                 {
                     preload.state.Reaction.dirMod |= ComparisonType.NOT;
                 }
 
                 preload.state.Collision.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("collision_check_when")], ref preload.state.Collision.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["collision_check_when"], ref preload.state.Collision.when, ref preload.state.EventsToWatchFor);
 
                 preload.state.Tint.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("tint_when")], ref preload.state.Tint.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["tint_when"], ref preload.state.Tint.when, ref preload.state.EventsToWatchFor);
                 preload.state.Tint.red = preload.state.Tint.green = preload.state.Tint.blue = 255;
                 int param;
                 if (pair.Value.TryParseInt("tint_r", out param))
@@ -5181,21 +5181,21 @@ namespace platform_xna
                     preload.state.Tint.blue = (byte)param;
 
                 preload.state.Report.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("report_when")], ref preload.state.Report.when, ref preload.state.EventsToWatchFor);
-                preload.state.Report.data = pair.Value[("report_what")];
+                ParseWhen(pair.Value["report_when"], ref preload.state.Report.when, ref preload.state.EventsToWatchFor);
+                preload.state.Report.data = pair.Value["report_what"];
 
                 preload.state.Report2.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("report_when_2")], ref preload.state.Report2.when, ref preload.state.EventsToWatchFor);
-                preload.state.Report2.data = pair.Value[("report_what_2")];
+                ParseWhen(pair.Value["report_when_2"], ref preload.state.Report2.when, ref preload.state.EventsToWatchFor);
+                preload.state.Report2.data = pair.Value["report_what_2"];
 
                 preload.state.Report3.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("report_when_3")], ref preload.state.Report3.when, ref preload.state.EventsToWatchFor);
-                preload.state.Report3.data = pair.Value[("report_what_3")];
+                ParseWhen(pair.Value["report_when_3"], ref preload.state.Report3.when, ref preload.state.EventsToWatchFor);
+                preload.state.Report3.data = pair.Value["report_what_3"];
 
                 preload.state.Shooting.what = new List<int>();
-                if (pair.Value[("shoot_what")].Contains(","))
+                if (pair.Value["shoot_what"].Contains(","))
                 {
-                    string[] whatSplit = pair.Value[("shoot_what")].Split(',');
+                    string[] whatSplit = pair.Value["shoot_what"].Split(',');
                     foreach (string s in whatSplit)
                     {
                         int enemyId = 0;
@@ -5211,11 +5211,11 @@ namespace platform_xna
                         preload.state.Shooting.what.Add(param);
                 }
                 preload.state.Shooting.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("shoot_when")], ref preload.state.Shooting.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["shoot_when"], ref preload.state.Shooting.when, ref preload.state.EventsToWatchFor);
                 preload.state.Shooting.minRanAngle = preload.state.Shooting.maxRanAngle = preload.state.Shooting.where = -1.0f;
-                if (pair.Value[("shoot_where")].Contains("_"))
+                if (pair.Value["shoot_where"].Contains("_"))
                 {
-                    string[] whereSplit2 = pair.Value[("shoot_where")].Split('_');
+                    string[] whereSplit2 = pair.Value["shoot_where"].Split('_');
                     if (!TryParseFloat(whereSplit2[0], out preload.state.Shooting.minRanAngle)) preload.state.Shooting.minRanAngle = preload.state.Shooting.maxRanAngle = preload.state.Shooting.where = -1.0f;
                     if (!TryParseFloat(whereSplit2[1], out preload.state.Shooting.maxRanAngle)) preload.state.Shooting.minRanAngle = preload.state.Shooting.maxRanAngle = preload.state.Shooting.where = -1.0f;
                 }
@@ -5225,10 +5225,10 @@ namespace platform_xna
                         preload.state.Shooting.maxRanAngle = preload.state.Shooting.where = -1.0f;
                 }
                 preload.state.Death.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("die_when")], ref preload.state.Death.when, ref preload.state.EventsToWatchFor);
-                ParseAI(pair.Value[("death_ai")], ref preload.state.Death.nextAI);
+                ParseWhen(pair.Value["die_when"], ref preload.state.Death.when, ref preload.state.EventsToWatchFor);
+                ParseAI(pair.Value["death_ai"], ref preload.state.Death.nextAI);
 
-                if (pair.Value[("death_sound")] == "")
+                if (pair.Value["death_sound"] == "")
                 {
                     preload.state.ExplodeSound = false;
                 }
@@ -5238,31 +5238,31 @@ namespace platform_xna
                 }
 
                 preload.state.Sound.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("sound_when")], ref preload.state.Sound.when, ref preload.state.EventsToWatchFor);
-                preload.state.Sound.what = pair.Value[("sound_what")];
+                ParseWhen(pair.Value["sound_when"], ref preload.state.Sound.when, ref preload.state.EventsToWatchFor);
+                preload.state.Sound.what = pair.Value["sound_what"];
 
                 preload.state.Rumble.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("rumble_when")], ref preload.state.Rumble.when, ref preload.state.EventsToWatchFor);
-                preload.state.Rumble.what = pair.Value[("rumble_what")];
+                ParseWhen(pair.Value["rumble_when"], ref preload.state.Rumble.when, ref preload.state.EventsToWatchFor);
+                preload.state.Rumble.what = pair.Value["rumble_what"];
 
 
 
                 preload.state.FlipGrav.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("grav_when")], ref preload.state.FlipGrav.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["grav_when"], ref preload.state.FlipGrav.when, ref preload.state.EventsToWatchFor);
 
                 preload.state.AIChange.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("ai_when")], ref preload.state.AIChange.when, ref preload.state.EventsToWatchFor);
-                ParseAI(pair.Value[("next_ai")], ref preload.state.AIChange.nextAI);
+                ParseWhen(pair.Value["ai_when"], ref preload.state.AIChange.when, ref preload.state.EventsToWatchFor);
+                ParseAI(pair.Value["next_ai"], ref preload.state.AIChange.nextAI);
 
                 preload.state.AIChange2.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("ai_when_2")], ref preload.state.AIChange2.when, ref preload.state.EventsToWatchFor);
-                ParseAI(pair.Value[("next_ai_2")], ref preload.state.AIChange2.nextAI);
+                ParseWhen(pair.Value["ai_when_2"], ref preload.state.AIChange2.when, ref preload.state.EventsToWatchFor);
+                ParseAI(pair.Value["next_ai_2"], ref preload.state.AIChange2.nextAI);
 
                 preload.state.JumpingData.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("jump_when")], ref preload.state.JumpingData.when, ref preload.state.EventsToWatchFor);
-                if (pair.Value[("jump_vy")].Contains("_"))
+                ParseWhen(pair.Value["jump_when"], ref preload.state.JumpingData.when, ref preload.state.EventsToWatchFor);
+                if (pair.Value["jump_vy"].Contains("_"))
                 {
-                    string[] splitStr = pair.Value[("jump_vy")].Split('_');
+                    string[] splitStr = pair.Value["jump_vy"].Split('_');
                     if (!TryParseFloat(splitStr[0], out preload.state.JumpingData.minVY))
                     {
                         preload.state.JumpingData.minVY = preload.state.JumpingData.maxVY = 0.0f;
@@ -5272,7 +5272,7 @@ namespace platform_xna
                         preload.state.JumpingData.minVY = preload.state.JumpingData.maxVY = 0.0f;
                     }
                 }
-                else if (pair.Value[("jump_vy")].Contains("player"))
+                else if (pair.Value["jump_vy"].Contains("player"))
                 {
                     preload.state.JumpingData.minVY = preload.state.JumpingData.maxVY = -Config.JumpSpeed;
                 }
@@ -5287,9 +5287,9 @@ namespace platform_xna
                         preload.state.JumpingData.maxVY = preload.state.JumpingData.minVY;
                     }
                 }
-                if (pair.Value[("jump_time")].Contains("_"))
+                if (pair.Value["jump_time"].Contains("_"))
                 {
-                    string[] splitStr = pair.Value[("jump_time")].Split('_');
+                    string[] splitStr = pair.Value["jump_time"].Split('_');
                     if (!TryParseInt(splitStr[0], out preload.state.JumpingData.minTime))
                     {
                         preload.state.JumpingData.when.trigger = EventTime.NEVER;
@@ -5299,7 +5299,7 @@ namespace platform_xna
                         preload.state.JumpingData.when.trigger = EventTime.NEVER;
                     }
                 }
-                else if (pair.Value[("jump_time")].Contains("player"))
+                else if (pair.Value["jump_time"].Contains("player"))
                 {
                     preload.state.JumpingData.minTime = -1;
                     preload.state.JumpingData.maxTime = -1.0f;
@@ -5318,15 +5318,15 @@ namespace platform_xna
                 }
 
                 preload.state.HTurn.ranWhen = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("ran_hdir_when")], ref preload.state.HTurn.ranWhen, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["ran_hdir_when"], ref preload.state.HTurn.ranWhen, ref preload.state.EventsToWatchFor);
                 preload.state.HTurn.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("hturn_when")], ref preload.state.HTurn.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["hturn_when"], ref preload.state.HTurn.when, ref preload.state.EventsToWatchFor);
 
                 preload.state.VTurn.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("vturn_when")], ref preload.state.VTurn.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["vturn_when"], ref preload.state.VTurn.when, ref preload.state.EventsToWatchFor);
 
                 preload.state.RTurn.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("rturn_when")], ref preload.state.RTurn.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["rturn_when"], ref preload.state.RTurn.when, ref preload.state.EventsToWatchFor);
                 if (!pair.Value.TryParseFloat("vflip_offset", out preload.state.VFlipOffset))
                 {
                     preload.state.VFlipOffset = 0;
@@ -5337,7 +5337,7 @@ namespace platform_xna
                 }
 
                 preload.state.Rotation.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("rotate_when")], ref preload.state.Rotation.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["rotate_when"], ref preload.state.Rotation.when, ref preload.state.EventsToWatchFor);
                 if (!TryParseFloat(pair.Value["rotate_amplitude"], out preload.state.Rotation.amplitude))
                 {
                     preload.state.Rotation.amplitude = 1.0f;
@@ -5346,9 +5346,9 @@ namespace platform_xna
                 {
                     preload.state.Rotation.strength = 0.0f;
                 }
-                if (pair.Value[("rotate_angle")].Contains("_"))
+                if (pair.Value["rotate_angle"].Contains("_"))
                 {
-                    string[] splitStr = pair.Value[("rotate_angle")].Split('_');
+                    string[] splitStr = pair.Value["rotate_angle"].Split('_');
                     if (!TryParseFloat(splitStr[0], out preload.state.Rotation.minAngleChange))
                     {
                         preload.state.Rotation.when.trigger = EventTime.NEVER;
@@ -5372,9 +5372,9 @@ namespace platform_xna
                         preload.state.Rotation.maxAngleChange = preload.state.Rotation.minAngleChange;
                     }
                 }
-                if (pair.Value[("rotate_between")].Contains("_"))
+                if (pair.Value["rotate_between"].Contains("_"))
                 {
-                    string[] splitStr = pair.Value[("rotate_between")].Split('_');
+                    string[] splitStr = pair.Value["rotate_between"].Split('_');
                     if (!TryParseFloat(splitStr[0], out preload.state.Rotation.minAngle))
                     {
                         preload.state.Rotation.when.trigger = EventTime.NEVER;
@@ -5399,15 +5399,15 @@ namespace platform_xna
                         preload.state.Rotation.maxAngle = preload.state.Rotation.minAngle;
                     }
                 }
-                if (pair.Value[("rotate_direction")].Contains("count"))
+                if (pair.Value["rotate_direction"].Contains("count"))
                 {
                     preload.state.Rotation.dir = Direction.COUNTERCLOCKWISE;
                 }
-                else if (pair.Value[("rotate_direction")].Contains("clock"))
+                else if (pair.Value["rotate_direction"].Contains("clock"))
                 {
                     preload.state.Rotation.dir = Direction.CLOCKWISE;
                 }
-                else if (pair.Value[("rotate_direction")].Contains("cycle"))
+                else if (pair.Value["rotate_direction"].Contains("cycle"))
                 {
                     preload.state.Rotation.dir = Direction.CYCLE;
                 }
@@ -5415,7 +5415,7 @@ namespace platform_xna
                 {
                     preload.state.Rotation.dir = Direction.RANDOM;
                 }
-                switch (pair.Value[("rotate_sprite")])
+                switch (pair.Value["rotate_sprite"])
                 {
                     case "rotation":
                         {
@@ -5438,7 +5438,7 @@ namespace platform_xna
                             break;
                         }
                 }
-                string[] subSplit = pair.Value[("sub_ids")].Split(',');
+                string[] subSplit = pair.Value["sub_ids"].Split(',');
                 for (int i = 0; i < subSplit.Length; i++)
                 {
                     if (subSplit[i].Contains("_"))
@@ -5475,12 +5475,12 @@ namespace platform_xna
                 }
 
                 preload.Children.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("command_when")], ref preload.Children.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["command_when"], ref preload.Children.when, ref preload.state.EventsToWatchFor);
                 preload.Parent.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("tattle_when")], ref preload.Parent.when, ref preload.state.EventsToWatchFor);
-                ParseAI(pair.Value[("free_ai")], ref preload.Parent.freeAI);
-                ParseAI(pair.Value[("tattle_ai")], ref preload.Parent.tattleAI);
-                ParseAI(pair.Value[("command_ai")], ref preload.Parent.commandAI);
+                ParseWhen(pair.Value["tattle_when"], ref preload.Parent.when, ref preload.state.EventsToWatchFor);
+                ParseAI(pair.Value["free_ai"], ref preload.Parent.freeAI);
+                ParseAI(pair.Value["tattle_ai"], ref preload.Parent.tattleAI);
+                ParseAI(pair.Value["command_ai"], ref preload.Parent.commandAI);
 
                 if (!TryParseFloat(pair.Value["parent_x_weight"], out preload.Parent.xMoveWeight))
                 {
@@ -5531,7 +5531,7 @@ namespace platform_xna
                             break;
                         }
                 }
-                if (!TryParseFloat(pair.Value[("player_x_weight")], out preload.state.PlayerMovement.xWeight))
+                if (!TryParseFloat(pair.Value["player_x_weight"], out preload.state.PlayerMovement.xWeight))
                 {
                     preload.state.PlayerMovement.xWeight = 0;
                 }
@@ -5567,19 +5567,19 @@ namespace platform_xna
                 // (int)AnimTypes.
                 preload.state.AnimHandler.anims = new List<string>();
                 preload.state.AnimHandler.anims.Clear();
-                preload.state.AnimHandler.anims.Add(pair.Value[("start_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("idle_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("walk_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("fall_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("jump_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("shoot_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("die_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("grav_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("hturn_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("vturn_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("rturn_anim")]);
-                preload.state.AnimHandler.anims.Add(pair.Value[("alt_anim")]);
-                if (pair.Value[("ignore_anim_wait")] == "yes")
+                preload.state.AnimHandler.anims.Add(pair.Value["start_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["idle_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["walk_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["fall_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["jump_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["shoot_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["die_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["grav_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["hturn_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["vturn_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["rturn_anim"]);
+                preload.state.AnimHandler.anims.Add(pair.Value["alt_anim"]);
+                if (pair.Value["ignore_anim_wait"] == "yes")
                 {
                     preload.state.AnimHandler.dontWait = true;
                 }
@@ -5589,7 +5589,7 @@ namespace platform_xna
                 }
 
                 preload.Sparkle.on = false;
-                if (pair.Value[("particles")] == "yes")
+                if (pair.Value["particles"] == "yes")
                 {
                     preload.Sparkle.on = true;
                     if (!pair.Value.TryParseInt("particle_offset_x", out preload.Sparkle.xOff))
@@ -5600,7 +5600,7 @@ namespace platform_xna
                     {
                         preload.Sparkle.yOff = 0;
                     }
-                    preload.Sparkle.type = pair.Value[("particle_type")];
+                    preload.Sparkle.type = pair.Value["particle_type"];
                     if (preload.Sparkle.type == null || preload.Sparkle.type == "")
                     {
                         preload.Sparkle.type = "normal";
@@ -5614,7 +5614,7 @@ namespace platform_xna
                 {
                     preload.state.DropRate = 0;
                 }
-                switch (pair.Value[("hflip")])
+                switch (pair.Value["hflip"])
                 {
                     case "no":
                         {
@@ -5635,7 +5635,7 @@ namespace platform_xna
                             break;
                         }
                 }
-                switch (pair.Value[("vflip")])
+                switch (pair.Value["vflip"])
                 {
                     case "no":
                         {
@@ -5657,17 +5657,17 @@ namespace platform_xna
                         }
                 }
                 preload.state.ActivateID.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("activate_id_when")], ref preload.state.ActivateID.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["activate_id_when"], ref preload.state.ActivateID.when, ref preload.state.EventsToWatchFor);
                 if (!pair.Value.TryParseInt("activate_id", out preload.state.ActivateID.what))
                 {
                     preload.state.ActivateID.what = 0;
                 }
 
                 preload.state.Pause.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("pause_when")], ref preload.state.Pause.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["pause_when"], ref preload.state.Pause.when, ref preload.state.EventsToWatchFor);
 
                 preload.state.Alpha.when = GetWhenDataFromPool();
-                ParseWhen(pair.Value[("alpha_when")], ref preload.state.Alpha.when, ref preload.state.EventsToWatchFor);
+                ParseWhen(pair.Value["alpha_when"], ref preload.state.Alpha.when, ref preload.state.EventsToWatchFor);
                 if (!pair.Value.TryParseFloat("alpha_start", out preload.state.Alpha.start))
                 {
                     preload.state.Alpha.start = 1.0f;
