@@ -374,7 +374,7 @@ namespace platform_xna
         {
             public float reactAt;
             public NextAI reactAI;
-            public ComparisonType dirMod;
+            public ComparisonType distMod;
         }
         struct OtherMovement
         {
@@ -554,6 +554,7 @@ namespace platform_xna
         static Color DamageFlashColor = Color.Red;
         const int DamageFlashTime = 10;
         const int DefaultChildrenCapacity = 20;
+        const int StateStackSize = 10;
         private static Dictionary<int, PreloadedState> m_PreloadedStates;
         private static Queue<WhenData> m_WhenDataPool;
         private static int m_WhenDataUsed;
@@ -621,10 +622,10 @@ namespace platform_xna
         public Enemy()
             : base()
         {
-            // The state stack has DamageFlashTime (10) slots. Index 0 is the base state, each PUSH
+            // The state stack has StateStackSize (10) slots. Index 0 is the base state, each PUSH
             // moves m_currStateIndex up one slot and each POP moves it back down, so at most ten
             // states can be stacked.
-            m_AIStates = new AIState[DamageFlashTime];
+            m_AIStates = new AIState[StateStackSize];
             m_Children.children = new List<Enemy>(DefaultChildrenCapacity);
 
             m_Reactions = new List<Reaction>();
@@ -1438,15 +1439,15 @@ namespace platform_xna
         {
             // Set up stuff that moves the enemy based on other nearby entities
             float finalX = 0, finalY = 0, finalR = 0;
-            float calc = 0;
+            float weight = 0;
 
             // Figure out how to move the enemy based on the adders
             if (m_AIStates[m_currStateIndex].PlayerMovement.xWeight != 0)
             {
-                calc = m_AIStates[m_currStateIndex].PlayerMovement.xWeight;
-                if (calc < 0)
+                weight = m_AIStates[m_currStateIndex].PlayerMovement.xWeight;
+                if (weight < 0)
                 {
-                    calc *= -1;
+                    weight *= -1;
                 }
                 if ((GameInput.TestButtons(GameInput.GameButtons.Right) && m_AIStates[m_currStateIndex].PlayerMovement.xWeight > 0) || (GameInput.TestButtons(GameInput.GameButtons.Left) && m_AIStates[m_currStateIndex].PlayerMovement.xWeight < 0))
                 {
@@ -1455,19 +1456,19 @@ namespace platform_xna
                     // brakes harder, and can switch to the turn animation.
                     if (m_VX >= 0)
                     {
-                        m_AX += Config.PlayerAccel * calc;
+                        m_AX += Config.PlayerAccel * weight;
                     }
-                    else if (m_VX <= 1.5f * Config.PlayerDecel * calc)
+                    else if (m_VX <= 1.5f * Config.PlayerDecel * weight)
                     {
-                        m_AX -= 1.5f * Config.PlayerDecel * calc;
+                        m_AX -= 1.5f * Config.PlayerDecel * weight;
                         if (m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.HTURN] != "" && (m_Animation.GetAnimationName() == m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.WALK]))
                         {
                             m_Animation.SetAnimation(m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.HTURN], true);
                         }
                     }
-                    else if (m_VX <= Config.PlayerDecel * calc)
+                    else if (m_VX <= Config.PlayerDecel * weight)
                     {
-                        m_AX -= Config.PlayerDecel * calc;
+                        m_AX -= Config.PlayerDecel * weight;
                         if (m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.HTURN] != "" && (m_Animation.GetAnimationName() == m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.WALK]))
                         {
                             m_Animation.SetAnimation(m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.HTURN], true);
@@ -1477,26 +1478,26 @@ namespace platform_xna
                     {
                         // Braking here is twice the current speed, which reverses the velocity in
                         // one frame.
-                        m_AX -= 2 * m_VX * calc;
+                        m_AX -= 2 * m_VX * weight;
                     }
                 }
                 else if ((GameInput.TestButtons(GameInput.GameButtons.Right) && m_AIStates[m_currStateIndex].PlayerMovement.xWeight < 0) || (GameInput.TestButtons(GameInput.GameButtons.Left) && m_AIStates[m_currStateIndex].PlayerMovement.xWeight > 0))
                 {
                     if (m_VX <= 0)
                     {
-                        m_AX -= Config.PlayerAccel * calc;
+                        m_AX -= Config.PlayerAccel * weight;
                     }
-                    else if (m_VX >= -1.5f * Config.PlayerDecel * calc)
+                    else if (m_VX >= -1.5f * Config.PlayerDecel * weight)
                     {
-                        m_AX += 1.5f * Config.PlayerDecel * calc;
+                        m_AX += 1.5f * Config.PlayerDecel * weight;
                         if (m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.HTURN] != "" && (m_Animation.GetAnimationName() == m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.WALK]))
                         {
                             m_Animation.SetAnimation(m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.HTURN], true);
                         }
                     }
-                    else if (m_VX >= -Config.PlayerDecel * calc)
+                    else if (m_VX >= -Config.PlayerDecel * weight)
                     {
-                        m_AX += Config.PlayerDecel * calc;
+                        m_AX += Config.PlayerDecel * weight;
                         if (m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.HTURN] != "" && (m_Animation.GetAnimationName() == m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.WALK]))
                         {
                             m_Animation.SetAnimation(m_AIStates[m_currStateIndex].AnimHandler.anims[(int)AnimTypes.HTURN], true);
@@ -1504,18 +1505,18 @@ namespace platform_xna
                     }
                     else
                     {
-                        m_AX -= 2 * m_VX * calc;
+                        m_AX -= 2 * m_VX * weight;
                     }
                 }
                 else
                 {
                     if (m_VX > 0)
                     {
-                        m_AX += Config.PlayerDecel * calc;
+                        m_AX += Config.PlayerDecel * weight;
                     }
                     else if (m_VX < 0)
                     {
-                        m_AX -= Config.PlayerDecel * calc;
+                        m_AX -= Config.PlayerDecel * weight;
                     }
                     // The coast braking is limited so that it never carries the velocity past
                     // zero; at most it brings the speed to rest.
@@ -1537,15 +1538,15 @@ namespace platform_xna
             // last frame. For example, a camera step of 10 with weight 0.5 adds 5.
             if (m_AIStates[m_currStateIndex].CameraMovement.xWeight != 0)
             {
-                float cnewX = m_Room.GetCameraX();
-                finalX += (cnewX - m_AIStates[m_currStateIndex].CameraMovement.lastX) * m_AIStates[m_currStateIndex].CameraMovement.xWeight;
-                m_AIStates[m_currStateIndex].CameraMovement.lastX = cnewX;
+                float cameraX = m_Room.GetCameraX();
+                finalX += (cameraX - m_AIStates[m_currStateIndex].CameraMovement.lastX) * m_AIStates[m_currStateIndex].CameraMovement.xWeight;
+                m_AIStates[m_currStateIndex].CameraMovement.lastX = cameraX;
             }
             if (m_AIStates[m_currStateIndex].CameraMovement.yWeight != 0)
             {
-                float cnewY = m_Room.GetCameraY();
-                finalY += (cnewY - m_AIStates[m_currStateIndex].CameraMovement.lastY) * m_AIStates[m_currStateIndex].CameraMovement.yWeight;
-                m_AIStates[m_currStateIndex].CameraMovement.lastY = cnewY;
+                float cameraY = m_Room.GetCameraY();
+                finalY += (cameraY - m_AIStates[m_currStateIndex].CameraMovement.lastY) * m_AIStates[m_currStateIndex].CameraMovement.yWeight;
+                m_AIStates[m_currStateIndex].CameraMovement.lastY = cameraY;
             }
             // This allows the velocity an enemy obtains to be limited by the velocity of the player, another level object - whatever. It changes the
             // velocity gradually so that there is no jerkiness.
@@ -1743,11 +1744,11 @@ namespace platform_xna
                 wyPixels = (int)(m_Y + (m_BoundingBox.y1 + m_BoundingBox.y2) / 2);
                 if (m_AIStates[m_currStateIndex].Movement.rightward)
                 {
-                    wxPixels = (int)(m_X + (m_BoundingBox.x2) + (m_AIStates[m_currStateIndex].WallTestDist * 32));
+                    wxPixels = (int)(m_X + (m_BoundingBox.x2) + (m_AIStates[m_currStateIndex].WallTestDist * Room.TILE_SIZE));
                 }
                 else
                 {
-                    wxPixels = (int)(m_X + (m_BoundingBox.x1) - (m_AIStates[m_currStateIndex].WallTestDist * 32));
+                    wxPixels = (int)(m_X + (m_BoundingBox.x1) - (m_AIStates[m_currStateIndex].WallTestDist * Room.TILE_SIZE));
                 }
                 if (m_Room.TestPointCollision(wxPixels, wyPixels))
                 {
@@ -1900,7 +1901,7 @@ namespace platform_xna
             result.xPercentMissed = 0;
             result.yPercentMissed = 0;
             result.rPercentMissed = 0;
-            ChildCollision tiny;
+            ChildCollision childCollision;
             // With moveDelay N, the parent's moves are queued, and the child replays each one N
             // calls later. For example, with N 3 the first three calls move nothing and the fourth
             // replays the first.
@@ -1928,8 +1929,7 @@ namespace platform_xna
                 }
                 else
                 {
-                    float zero = 0;
-                    r = y = x = zero;
+                    r = y = x = 0;
                 }
                 // Record the latest note
                 m_AIStates[m_currStateIndex].delayedMoves.Add(parentMove);
@@ -1940,9 +1940,9 @@ namespace platform_xna
             {
                 return result;
             }
-            float temp1 = m_VX, temp2 = m_VY, temp3 = m_VR, temp4 = m_AX, temp5 = m_AY, temp6 = m_AR;
-            bool temp7 = m_Solid;
-            bool temp8 = m_Floating;
+            float savedVX = m_VX, savedVY = m_VY, savedVR = m_VR, savedAX = m_AX, savedAY = m_AY, savedAR = m_AR;
+            bool savedSolid = m_Solid;
+            bool savedFloating = m_Floating;
             m_VX = x;
             m_VY = y;
             m_VR = r;
@@ -1962,31 +1962,31 @@ namespace platform_xna
             ObjectState oState = GetState(), uState = UpdatePhysics();
             // The direction flags are changed only for an enemy that had no own velocity on that
             // axis, so being carried never overrides its own heading.
-            if (temp1 == 0 && x != 0) //No need to switch the direction if there was an x velocity
+            if (savedVX == 0 && x != 0) //No need to switch the direction if there was an x velocity
             {
                 m_AIStates[m_currStateIndex].Movement.rightward = x > 0;
             }
-            if (temp2 == 0 && y != 0) //No need to switch the direction if there was a y velocity
+            if (savedVY == 0 && y != 0) //No need to switch the direction if there was a y velocity
             {
                 m_AIStates[m_currStateIndex].Movement.downward = y >= 0; // Normally it would be > 0, but if
                 // the level is designed badly, this makes the enemy do the right thing
             }
-            if (temp3 == 0 && r != 0) //No need to switch the direction if there was a rotational velocity
+            if (savedVR == 0 && r != 0) //No need to switch the direction if there was a rotational velocity
             {
                 m_AIStates[m_currStateIndex].Movement.clockwise = r >= 0;
             }
             for (int i = 0; i < m_Children.children.Count; i++)
             {
-                tiny = m_Children.children[i].ChildMove(uState.m_X - oState.m_X, uState.m_Y - oState.m_Y, m_VR - rotChange.oldVR, rX, rY, this);
-                if (tiny.collided)
+                childCollision = m_Children.children[i].ChildMove(uState.m_X - oState.m_X, uState.m_Y - oState.m_Y, m_VR - rotChange.oldVR, rX, rY, this);
+                if (childCollision.collided)
                 {
                     result.collided = true;
                     // First fix the current physics state. This assumes that all objects can only move orthogonally
-                    float xUnmoved = (uState.m_X - oState.m_X) * tiny.xPercentMissed;
+                    float xUnmoved = (uState.m_X - oState.m_X) * childCollision.xPercentMissed;
                     uState.m_X -= xUnmoved;
-                    float yUnmoved = (uState.m_Y - oState.m_Y) * tiny.yPercentMissed;
+                    float yUnmoved = (uState.m_Y - oState.m_Y) * childCollision.yPercentMissed;
                     uState.m_Y -= yUnmoved;
-                    float rUnmoved = (m_VR - rotChange.oldVR) * tiny.rPercentMissed;
+                    float rUnmoved = (m_VR - rotChange.oldVR) * childCollision.rPercentMissed;
                     RotateAround(rX, rY, -rUnmoved);
 
                     // Then fix the preexisting children
@@ -2063,14 +2063,14 @@ namespace platform_xna
 
 
             SetState(uState);
-            m_VX = temp1;
-            m_VY = temp2;
-            m_VR = temp3;
-            m_AX = temp4;
-            m_AY = temp5;
-            m_AR = temp6;
-            m_Solid = temp7;
-            m_Floating = temp8;
+            m_VX = savedVX;
+            m_VY = savedVY;
+            m_VR = savedVR;
+            m_AX = savedAX;
+            m_AY = savedAY;
+            m_AR = savedAR;
+            m_Solid = savedSolid;
+            m_Floating = savedFloating;
             return result; // May have been changed in physics handling, doesn't matter
         }
 
@@ -2100,7 +2100,7 @@ namespace platform_xna
         {
             if (!m_Floating)
             {
-                if (Game1.GetMainGame().GetPlayer().GetX() < m_X == m_VX < 0 == false)
+                if ((Game1.GetMainGame().GetPlayer().GetX() < m_X) != (m_VX < 0))
                 {
                     m_VX = -m_VX;
                 }
@@ -2214,7 +2214,7 @@ namespace platform_xna
         /// </summary>
         private RotateStateChange RotateAround()
         {
-            float temp = this.m_VR;
+            float oldVR = this.m_VR;
             this.m_VR += this.m_AR;
             if (this.m_VR > this.m_MaxVelocity)
             {
@@ -2237,7 +2237,7 @@ namespace platform_xna
             // This is a running total, not an angle kept within 0..360, so the rotation pacing
             // bounds can exceed a full turn.
             m_angleFromStart += change.totalRotated; // Not an angle to SPIN. Just total amount rotated.
-            change.oldVR = temp;
+            change.oldVR = oldVR;
             change.oldAR = this.m_AR;
             this.m_AR = 0.0f;
             if (change.RejectedRMovement)
@@ -2258,7 +2258,7 @@ namespace platform_xna
         }
         private RotateStateChange RotateAround(float xPoint, float yPoint, float angle)
         {
-            float temp = this.m_MaxVelocity;
+            float oldMaxVelocity = this.m_MaxVelocity;
             // The velocity limit is lifted for the duration, so that the displacements ChildMove
             // applies are not clamped by MaxVelocity. It is restored below.
             this.m_MaxVelocity = float.MaxValue;
@@ -2272,9 +2272,9 @@ namespace platform_xna
             // over a short arc. For example, 40 degrees gives 3 steps of about 13.3 degrees.
             int iters = Math.Abs((int)(angle / 15)) + 1; // Does it matter if iterations is a float?
             // People keep complaining about the physics
-            float angle2 = angle / iters;
+            float stepAngle = angle / iters;
 
-            Matrix rotateMatrix = Matrix.CreateRotationZ(MathHelper.ToRadians(angle2));
+            Matrix rotateMatrix = Matrix.CreateRotationZ(MathHelper.ToRadians(stepAngle));
             Vector2 initVector, relativeVector;
             initVector = new Vector2();
             relativeVector = new Vector2();
@@ -2285,7 +2285,7 @@ namespace platform_xna
 
             // Children are detached so that ChildMove moves only this enemy. Their rotOff is then
             // moved by hand by the share that actually succeeded.
-            List<Enemy> saveBuoy = this.m_Children.children; // Calling ChildMove() will move the children as well, and I don't
+            List<Enemy> savedChildren = this.m_Children.children; // Calling ChildMove() will move the children as well, and I don't
             // want to trigger that code yet
             this.m_Children.children = null;
 
@@ -2324,33 +2324,33 @@ namespace platform_xna
                             percentMissed = 1 - collision.yPercentMissed;
                         }
                     }
-                    change.totalRotated += angle2 * percentMissed;
+                    change.totalRotated += stepAngle * percentMissed;
                     change.RejectedRMovement = true;
                     // Most important: fix the goddamn offset
-                    if (saveBuoy == null)
+                    if (savedChildren == null)
                     {
                         break;
                     }
-                    for (j = 0; j < saveBuoy.Count; j++)
+                    for (j = 0; j < savedChildren.Count; j++)
                     {
-                        saveBuoy[j].m_AIStates[m_currStateIndex].rotOff.x += result.X * (1 - collision.xPercentMissed);
-                        saveBuoy[j].m_AIStates[m_currStateIndex].rotOff.y += result.Y * (1 - collision.yPercentMissed);
+                        savedChildren[j].m_AIStates[m_currStateIndex].rotOff.x += result.X * (1 - collision.xPercentMissed);
+                        savedChildren[j].m_AIStates[m_currStateIndex].rotOff.y += result.Y * (1 - collision.yPercentMissed);
                     }
                     break;
                 }
                 else
                 {
-                    change.totalRotated += angle2;
+                    change.totalRotated += stepAngle;
                     initVector.X += result.X;
                     initVector.Y += result.Y;
 
 
-                    if (saveBuoy != null)
+                    if (savedChildren != null)
                     {
-                        for (k = 0; k < saveBuoy.Count; k++)
+                        for (k = 0; k < savedChildren.Count; k++)
                         {
-                            saveBuoy[k].m_AIStates[m_currStateIndex].rotOff.x += result.X;
-                            saveBuoy[k].m_AIStates[m_currStateIndex].rotOff.y += result.Y;
+                            savedChildren[k].m_AIStates[m_currStateIndex].rotOff.x += result.X;
+                            savedChildren[k].m_AIStates[m_currStateIndex].rotOff.y += result.Y;
                         }
                     }
                 }
@@ -2359,10 +2359,10 @@ namespace platform_xna
             m_angleOffset += change.totalRotated;
             NormalizeAngle(ref m_angleOffset);
 
-            this.m_Children.children = saveBuoy;
+            this.m_Children.children = savedChildren;
 
             // Update the default max velocity
-            this.m_MaxVelocity = temp;
+            this.m_MaxVelocity = oldMaxVelocity;
 
             // Adjust speed & angle
             float strength;
@@ -2650,9 +2650,9 @@ namespace platform_xna
             if (m_AIStates[m_currStateIndex].Vision.omni || IsWithinAngles(midX, midY, player, startAngle, endAngle))
             {
                 double distance = this.Distance(this, player);
-                if ((distance < m_AIStates[m_currStateIndex].Reaction.reactAt && (m_AIStates[m_currStateIndex].Reaction.dirMod & ComparisonType.LESS) != 0) ||
-                    (distance > m_AIStates[m_currStateIndex].Reaction.reactAt && (m_AIStates[m_currStateIndex].Reaction.dirMod & ComparisonType.GREATER) != 0) ||
-                    ((distance == m_AIStates[m_currStateIndex].Reaction.reactAt && (m_AIStates[m_currStateIndex].Reaction.dirMod & ComparisonType.EQUAL) != 0)))
+                if ((distance < m_AIStates[m_currStateIndex].Reaction.reactAt && (m_AIStates[m_currStateIndex].Reaction.distMod & ComparisonType.LESS) != 0) ||
+                    (distance > m_AIStates[m_currStateIndex].Reaction.reactAt && (m_AIStates[m_currStateIndex].Reaction.distMod & ComparisonType.GREATER) != 0) ||
+                    ((distance == m_AIStates[m_currStateIndex].Reaction.reactAt && (m_AIStates[m_currStateIndex].Reaction.distMod & ComparisonType.EQUAL) != 0)))
                 {
                     withinReactionArea = true;
                 }
@@ -2660,7 +2660,7 @@ namespace platform_xna
             // Owell, this little line of code is how the XOR operator apparently works. The
             // ".NOT" is accessible at all times in AIState, and hence any reaction we can have
             // can be reversed by this party.
-            if (((m_AIStates[m_currStateIndex].Reaction.dirMod & ComparisonType.NOT) != 0) ^ withinReactionArea)
+            if (((m_AIStates[m_currStateIndex].Reaction.distMod & ComparisonType.NOT) != 0) ^ withinReactionArea)
             {
                 if (m_AIStates[m_currStateIndex].Vision.sawYou)
                 {
@@ -3171,7 +3171,7 @@ namespace platform_xna
                     bool tempRight = m_AIStates[m_currStateIndex].Movement.rightward;
                     bool tempClock = m_AIStates[m_currStateIndex].Movement.clockwise;
                     float tempVX = m_VX, tempVY = m_VY;
-                    int iters = m_AIStates[m_currStateIndex].JumpingData.jumpLeft;
+                    int jumps = m_AIStates[m_currStateIndex].JumpingData.jumpLeft;
                     m_AIStates[m_currStateIndex].JumpingData.jumpLeft = 0;
                     AnimTypes tempAnim = m_AIStates[m_currStateIndex].AnimHandler.nextAnim;
                     // newAI is the number of states to pop, not a settings id. For example, "pop2"
@@ -3227,7 +3227,7 @@ namespace platform_xna
                     m_AIStates[m_currStateIndex].Movement.rightward = tempRight;
                     m_AIStates[m_currStateIndex].Movement.clockwise = tempClock;
                     m_AIStates[m_currStateIndex].AnimHandler.nextAnim = tempAnim; // Not really that valid to have the next state change the anim in case it's a pop. Hmmm.
-                    m_AIStates[m_currStateIndex].JumpingData.jumpLeft = iters;
+                    m_AIStates[m_currStateIndex].JumpingData.jumpLeft = jumps;
                 }
             }
             else
@@ -3336,7 +3336,7 @@ namespace platform_xna
                 FlipGravity();
             }
             // This functionality is now complete:
-            if (m_AIStates[m_currStateIndex].DropRate > 0 && (Utility.RandomNumber(1, DEFAULT_ID) <= m_AIStates[m_currStateIndex].DropRate))
+            if (m_AIStates[m_currStateIndex].DropRate > 0 && (Utility.RandomNumber(1, 100) <= m_AIStates[m_currStateIndex].DropRate))
             {
                 CollectibleItem item = ObjectFactory.CreateCollectibleItem();
                 item.Init(m_Room, CollectibleItem.CollectibleType.HealthRefill, true);
@@ -4481,21 +4481,21 @@ namespace platform_xna
                 // for this specific case. Intern is apparently a "sin" to
                 // the stylish computer science guru
 
-                float xx1;
-                float yy1;
-                if (!pair.Value.TryParseFloat("width", out xx1))
+                float width;
+                float height;
+                if (!pair.Value.TryParseFloat("width", out width))
                     // Ignoring the resolution: bounding box exists for other reasons than geometry
                     // Set x2 coordinate to x1 - (-width) = width, and vise versa for the y coordinate
-                    xx1 = 14;// So we won't confuse bounding boxes
+                    width = 14;// So we won't confuse bounding boxes
                 // A width of 14 gives a box from -7 to 7. The box hangs above the origin, from
                 // -height to 0.
-                xx1 /= 2; // But we'll get it closer to the correct box by halfing it
-                if (!pair.Value.TryParseFloat("height", out yy1))
-                    yy1 = 14;
+                width /= 2; // But we'll get it closer to the correct box by halfing it
+                if (!pair.Value.TryParseFloat("height", out height))
+                    height = 14;
                 preload.BoundingBox = new BoundingBox();
-                preload.BoundingBox.x1 = -xx1;
-                preload.BoundingBox.y1 = -yy1;
-                preload.BoundingBox.x2 = xx1;
+                preload.BoundingBox.x1 = -width;
+                preload.BoundingBox.y1 = -height;
+                preload.BoundingBox.x2 = width;
                 preload.BoundingBox.y2 = 0;
 
                 if (!pair.Value.TryParseFloat("depth", out preload.state.depth))
@@ -4641,10 +4641,10 @@ namespace platform_xna
                     }
                     else
                     {
-                        int x5;
-                        if (TryParseInt(impSplit[i], out x5))
+                        int immuneId;
+                        if (TryParseInt(impSplit[i], out immuneId))
                         {
-                            preload.state.Immunities.Add(x5);
+                            preload.state.Immunities.Add(immuneId);
                         }
                     }
                 }
@@ -4667,7 +4667,7 @@ namespace platform_xna
                         {
                             string[] vulnParams = vulnSplit[u].Split(':');
                             Vuln v;
-                            v.id = -1;
+                            v.id = PLAYER_ID;
                             if (TryParseInt(vulnParams[1], out v.multiplier))
                             {
                                 preload.state.Vulnerabilities.Add(v);
@@ -4756,10 +4756,10 @@ namespace platform_xna
                     }
                     else
                     {
-                        int x6;
-                        if (TryParseInt(noSplit[i], out x6))
+                        int noCollideId;
+                        if (TryParseInt(noSplit[i], out noCollideId))
                         {
-                            preload.state.NoCollide.Add(x6);
+                            preload.state.NoCollide.Add(noCollideId);
                         }
 
                     }
@@ -4962,25 +4962,25 @@ namespace platform_xna
                 if (pair.Value["relative_y"].Contains("_"))
                 {
                     string[] splitStr = pair.Value["relative_y"].Split('_');
-                    float x;
-                    if (!TryParseFloat(splitStr[0], out x))
+                    float y;
+                    if (!TryParseFloat(splitStr[0], out y))
                     {
-                        x = -1;
+                        y = -1;
                     }
-                    float x2;
-                    if (!TryParseFloat(splitStr[1], out x2))
+                    float y2;
+                    if (!TryParseFloat(splitStr[1], out y2))
                     {
-                        x2 = -1;
+                        y2 = -1;
                     }
-                    preload.Offset.yMin = x;
-                    preload.Offset.yMax = x2;
+                    preload.Offset.yMin = y;
+                    preload.Offset.yMax = y2;
                 }
                 else
                 {
-                    float x;
-                    if (pair.Value.TryParseFloat("relative_y", out x))
+                    float y;
+                    if (pair.Value.TryParseFloat("relative_y", out y))
                     {
-                        preload.Offset.yMin = x;
+                        preload.Offset.yMin = y;
                         preload.Offset.yMax = preload.Offset.yMin;
                     }
                 }
@@ -5075,7 +5075,7 @@ namespace platform_xna
                     preload.state.Reaction.reactAt = 0;
                 }
                 // According to the level editor,
-                preload.state.Reaction.reactAt *= 32;
+                preload.state.Reaction.reactAt *= Room.TILE_SIZE;
                 ParseAI(pair.Value["react_ai"], ref preload.state.Reaction.reactAI);
 
                 preload.state.Vision.blind = false;
@@ -5147,23 +5147,23 @@ namespace platform_xna
                 }
 
                 preload.state.Vision.sawYou = false;
-                preload.state.Reaction.dirMod = ComparisonType.NONE;
+                preload.state.Reaction.distMod = ComparisonType.NONE;
                 // The flags combine, so "<=" reacts at or inside the distance.
                 if (pair.Value["dist_mod"].Contains("="))
                 {
-                    preload.state.Reaction.dirMod |= ComparisonType.EQUAL;
+                    preload.state.Reaction.distMod |= ComparisonType.EQUAL;
                 }
                 if (pair.Value["dist_mod"].Contains(">"))
                 {
-                    preload.state.Reaction.dirMod |= ComparisonType.GREATER;
+                    preload.state.Reaction.distMod |= ComparisonType.GREATER;
                 }
                 if (pair.Value["dist_mod"].Contains("<"))
                 {
-                    preload.state.Reaction.dirMod |= ComparisonType.LESS;
+                    preload.state.Reaction.distMod |= ComparisonType.LESS;
                 }
                 if (pair.Value["dist_mod"].Contains("!"))
                 {
-                    preload.state.Reaction.dirMod |= ComparisonType.NOT;
+                    preload.state.Reaction.distMod |= ComparisonType.NOT;
                 }
 
                 preload.state.Collision.when = GetWhenDataFromPool();
@@ -5462,14 +5462,14 @@ namespace platform_xna
                     }
                     else
                     {
-                        int x7;
-                        if (TryParseInt(subSplit[i], out x7))
+                        int childId;
+                        if (TryParseInt(subSplit[i], out childId))
                         {
                             if (preload.Children.IDs == null)
                             {
                                 preload.Children.IDs = new List<int>();
                             }
-                            preload.Children.IDs.Add(x7);
+                            preload.Children.IDs.Add(childId);
                         }
                     }
                 }
