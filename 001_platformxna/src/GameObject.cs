@@ -527,7 +527,7 @@ namespace platform_xna
                         // write of nextVX at the end of the method still overwrites it.
                         state.m_VX = 0;
 
-                        int boxFlag;
+                        int edgeY;
                         
                         if (collisionObject != null)
                         {
@@ -555,23 +555,23 @@ namespace platform_xna
                         else
                         if (down)
                         {
-                            boxFlag = (int)(nextY + m_BoundingBox.y2);
+                            edgeY = (int)(nextY + m_BoundingBox.y2);
                             // Snaps the bottom edge down to the row just above a 32-pixel tile
                             // boundary: -32 clears the low five bits, then 1 is subtracted.
                             // Example: nextY + y2 = 70 gives 64 - 1 = 63.
-                            boxFlag = (boxFlag & -32) - 1;
-                            state.m_Y = boxFlag;
+                            edgeY = (edgeY & -Room.TILE_SIZE) - 1;
+                            state.m_Y = edgeY;
                             // Y is the bottom edge less y2, as in the upward case.
                             state.m_Y -= m_BoundingBox.y2;
                         }
                         else
                         {
-                            boxFlag = (int)(nextY + m_BoundingBox.y1);
+                            edgeY = (int)(nextY + m_BoundingBox.y1);
                             // Rounds up to the next 32-pixel tile boundary for an upward hit.
                             // Example: nextY + y1 = 70 gives 102 & -32 = 96; an exact multiple
                             // such as 64 still moves to 96.
-                            boxFlag = (boxFlag + 32) & -32;
-                            state.m_Y = boxFlag - m_BoundingBox.y1;
+                            edgeY = (edgeY + Room.TILE_SIZE) & -Room.TILE_SIZE;
+                            state.m_Y = edgeY - m_BoundingBox.y1;
                         }
                     }
                     else 
@@ -594,7 +594,7 @@ namespace platform_xna
                 //
                 if (!state.m_Falling && !state.m_Jumping)
                 {
-                    bool boxFlag = false;
+                    bool grounded = false;
 
                     int feelerTileOffset;
 
@@ -616,7 +616,7 @@ namespace platform_xna
                     //
                     if (!m_ThroughWalls && m_Room.TestCollisionBox(ref nextBox, dir, out collisionType))
                     {
-                        boxFlag = true;
+                        grounded = true;
                         if (collisionType == CollisionType.Spike)
                         {
                             //
@@ -628,7 +628,7 @@ namespace platform_xna
                     }
                     else
                     {
-                        boxFlag = false;
+                        grounded = false;
                         List<GameObject> gameObjects = Game1.GetMainGame().GetObjects();
                         foreach (GameObject gameObject in gameObjects)
                         {
@@ -644,7 +644,7 @@ namespace platform_xna
 
                                 if (gameObject.CollisionTest(this, distance))
                                 {
-                                    boxFlag = true;
+                                    grounded = true;
                                     // Every solid object under us gets a grounding call. It is not
                                     // stopped at the first one, so standing across two objects
                                     // notifies both.
@@ -658,7 +658,7 @@ namespace platform_xna
                     // falling is set to true!
                     // reset jumping force
                     // 
-                    if (!boxFlag)
+                    if (!grounded)
                     { 
                         state.m_Falling = true;
                     }
@@ -919,21 +919,21 @@ namespace platform_xna
             }
             else
             {
-                // For angles other than the four axes, the direction comes from tan. half.X is the
+                // For angles other than the four axes, the direction comes from tan. direction.X is the
                 // sign of cos, then the vector is normalized. Example: 45 degrees gives (0.707,
                 // 0.707) * speed. The angle is expected in 0..360, with +Y pointing down the
                 // screen.
-                Vector2 half;
-                half = new Vector2();
-                half.X = 1.0f;
+                Vector2 direction;
+                direction = new Vector2();
+                direction.X = 1.0f;
                 if (angle > 90 && angle < 270)
-                    half.X = -1.0f;
+                    direction.X = -1.0f;
                 angle = MathHelper.ToRadians(angle);
-                half.Y = (float)Math.Tan(angle);
-                half.Y *= half.X;
-                half.Normalize();
-                a.m_VY = speed * half.Y;
-                a.m_VX = speed * half.X;
+                direction.Y = (float)Math.Tan(angle);
+                direction.Y *= direction.X;
+                direction.Normalize();
+                a.m_VY = speed * direction.Y;
+                a.m_VX = speed * direction.X;
             }
 
             return true;
@@ -1333,13 +1333,13 @@ namespace platform_xna
         //
         public virtual bool Push(float x, float y, GameObject pusher)
         {
-            bool xForce = CanPush(x, y, pusher);
-            if (xForce)
+            bool canPush = CanPush(x, y, pusher);
+            if (canPush)
             {
                 m_X += x;
                 m_Y += y;
             }
-            return xForce;
+            return canPush;
         }
         public bool ChainPushObjsOnTop(float x, float y, float yAdjust)
         {

@@ -319,23 +319,23 @@ namespace platform_xna
 
             // One extra column and two extra rows cover the partial tiles at the edges when the
             // camera is not tile-aligned.
-            int numTilesX = (Config.ScreenWidth / 32) + 1;
-            int numTilesY = (Config.ScreenHeight / 32) + 2;
+            int numTilesX = (Config.ScreenWidth / TILE_SIZE) + 1;
+            int numTilesY = (Config.ScreenHeight / TILE_SIZE) + 2;
 
             Vector2 pos = new Vector2();
             Rectangle srcRect = new Rectangle();
 
-            srcRect.Width = 32;
-            srcRect.Height = 32;
+            srcRect.Width = TILE_SIZE;
+            srcRect.Height = TILE_SIZE;
 
             // When the room is narrower than the screen the camera is negative, so the first tile
             // is clamped to 0. Without this the index into mapData would go negative.
-            tileX = ((int)m_Camera.X) / 32;
+            tileX = ((int)m_Camera.X) / TILE_SIZE;
             if(tileX < 0)
             {
                 tileX = 0;
             }
-            tileY = ((int)m_Camera.Y) / 32;
+            tileY = ((int)m_Camera.Y) / TILE_SIZE;
             if(tileY < 0)
             {
                 tileY = 0;
@@ -1000,13 +1000,13 @@ namespace platform_xna
                     case ObjectTypes.LightEmitter:
                     case ObjectTypes.LightSensor:
                         {
-                            LightSensor lgts = ObjectFactory.CreateLightSensor();
-                            lgts.Init(this);
-                            lgts.SetPos(obj.x * TILE_SIZE, obj.y * TILE_SIZE);
-                            lgts.UseSettings(obj.settingsId);
-                            lgts.SetID(obj.id);
-                            lgts.SetEmitter(obj.type == (int)ObjectTypes.LightEmitter);
-                            roomObjects.Add(lgts);
+                            LightSensor sensor = ObjectFactory.CreateLightSensor();
+                            sensor.Init(this);
+                            sensor.SetPos(obj.x * TILE_SIZE, obj.y * TILE_SIZE);
+                            sensor.UseSettings(obj.settingsId);
+                            sensor.SetID(obj.id);
+                            sensor.SetEmitter(obj.type == (int)ObjectTypes.LightEmitter);
+                            roomObjects.Add(sensor);
                             break;
                         }
                     // There is one lighting model per room. It stays deactivated unless the level
@@ -1043,28 +1043,28 @@ namespace platform_xna
                     case ObjectTypes.LaserLeft:
                     case ObjectTypes.LaserRight:
                         {
-                            LaserEmitter s = ObjectFactory.CreateLaserEmitter();
-                            s.Init(this);
-                            s.SetPos(obj.x * TILE_SIZE, obj.y * TILE_SIZE);
-                            s.UseSettings(obj.settingsId);
-                            s.SetID(obj.id);
+                            LaserEmitter laser = ObjectFactory.CreateLaserEmitter();
+                            laser.Init(this);
+                            laser.SetPos(obj.x * TILE_SIZE, obj.y * TILE_SIZE);
+                            laser.UseSettings(obj.settingsId);
+                            laser.SetID(obj.id);
                             if (obj.type == (int)ObjectTypes.LaserUp)
                             {
-                                s.SetDirection(LaserEmitter.Direction.Up);
+                                laser.SetDirection(LaserEmitter.Direction.Up);
                             }
                             else if (obj.type == (int)ObjectTypes.LaserDown)
                             {
-                                s.SetDirection(LaserEmitter.Direction.Down);
+                                laser.SetDirection(LaserEmitter.Direction.Down);
                             }
                             else if (obj.type == (int)ObjectTypes.LaserLeft)
                             {
-                                s.SetDirection(LaserEmitter.Direction.Left);
+                                laser.SetDirection(LaserEmitter.Direction.Left);
                             }
                             else
                             {
-                                s.SetDirection(LaserEmitter.Direction.Right);
+                                laser.SetDirection(LaserEmitter.Direction.Right);
                             }
-                            roomObjects.Add(s);
+                            roomObjects.Add(laser);
                             break;
                         }
                 }
@@ -1245,8 +1245,6 @@ namespace platform_xna
 
             int xTile = (int)x / TILE_SIZE;
             int yTile = (int)y / TILE_SIZE;
-            int xSub = (int)x % TILE_SIZE;
-            int ySub = (int)y % TILE_SIZE;
             FrictionCoefficients f;
 
             // Points outside the map fall through to the fixed air values below. Inside the map
