@@ -26,8 +26,8 @@ namespace platform_xna
         /// Gives 751 from the left and 583 from the top, so the notice sits 73 pixels above the
         /// bottom of a 720-high screen.
         /// </summary>
-        private const int NoticeXPos = 1280 - 400 - 129; //1280 (total width) - 400 (width of notice) - 129 (pad from edge)
-        private const int NoticeYPos = 720 - 64   - 73; //720 (total height) - 64 (notice height) - 73 (pad from bottom)
+        private const int NoticeXPos = MainGame.SCREEN_WIDTH - NoticeWidth - 129; //1280 (total width) - 400 (width of notice) - 129 (pad from edge)
+        private const int NoticeYPos = MainGame.SCREEN_HEIGHT - NoticeHeight - 73; //720 (total height) - 64 (notice height) - 73 (pad from bottom)
         private const float NoticeBackingAlphaFactor = 0.4f;
         private const int MedalXOffset = 0;
         private const float MedalYOffset = 16;

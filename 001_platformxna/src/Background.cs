@@ -132,13 +132,13 @@ namespace platform_xna
             int xmax;
             // When not tiling, xmax is xpos + 1 so the loop runs exactly once along that axis.
             if (m_TileX)
-                xmax = 1280;
+                xmax = MainGame.SCREEN_WIDTH;
             else
                 xmax = (int)xpos + 1;
 
             int ymax;
             if (m_TileY)
-                ymax = 720;
+                ymax = MainGame.SCREEN_HEIGHT;
             else
                 ymax = (int)ypos + 1;
 
@@ -227,8 +227,8 @@ namespace platform_xna
 
             // Pool size is the most tiles the loops above can place. With 256x256 tiles: (5 + 1) *
             // (3 + 1) = 24, minus the base animation already added, gives 23 more.
-            int numanims = (int)(Math.Ceiling(1280.0f / m_Width) + 1);
-            numanims *= (int)(Math.Ceiling(720.0f / m_Height) + 1);
+            int numanims = (int)(Math.Ceiling((float)MainGame.SCREEN_WIDTH / m_Width) + 1);
+            numanims *= (int)(Math.Ceiling((float)MainGame.SCREEN_HEIGHT / m_Height) + 1);
             numanims--;
             for (int i = 0; i < numanims; i++)
             {

@@ -18,11 +18,11 @@ namespace platform_xna
         /// Horizontal margin is a fifth of the screen width on each side, so the text is 768 wide
         /// starting at 256.
         /// </summary>
-        const int TextXOffset = 1280/5;
+        const int TextXOffset = MainGame.SCREEN_WIDTH/5;
 
-        const int TextWidth = 1280 - (TextXOffset*2);
+        const int TextWidth = MainGame.SCREEN_WIDTH - (TextXOffset*2);
 
-        const int CreditsStartYPos = 720+72;
+        const int CreditsStartYPos = MainGame.SCREEN_HEIGHT+72;
         const int CreditsEndBottomYPos = -(64+8);
 
         const float ScrollRate = 0.5f;

@@ -37,8 +37,8 @@ namespace platform_xna
         {
             instance = this;
             graphics = new GraphicsDeviceManager(this);
-            graphics.PreferredBackBufferWidth = 1280;
-            graphics.PreferredBackBufferHeight = 720;
+            graphics.PreferredBackBufferWidth = ScreenWidth;
+            graphics.PreferredBackBufferHeight = ScreenHeight;
             Content.RootDirectory = "Content";
             graphics.IsFullScreen = true;
 
@@ -245,7 +245,7 @@ namespace platform_xna
                 Color dim = Color.White * .50f;
                 spriteBatch.Begin();
                 spriteBatch.Draw(BlackBox,
-                                new Rectangle(0, 0, 1280, 720),
+                                new Rectangle(0, 0, ScreenWidth, ScreenHeight),
                                 dim);
 
                 ErrorMessage.Draw(spriteBatch);

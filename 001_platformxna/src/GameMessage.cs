@@ -55,7 +55,7 @@ namespace platform_xna
                 return;
             }
 
-            Rectangle box = new Rectangle((1280 - BoxWidth) / 2, (720 - BoxHeight) / 2, BoxWidth, BoxHeight);
+            Rectangle box = new Rectangle((MainGame.SCREEN_WIDTH - BoxWidth) / 2, (MainGame.SCREEN_HEIGHT - BoxHeight) / 2, BoxWidth, BoxHeight);
             if (m_Text == null)
             {
                 GameText.TextOptions options = new GameText.TextOptions();

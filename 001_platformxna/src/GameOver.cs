@@ -116,7 +116,7 @@ namespace platform_xna
 		public void Display()
 			{
 			// The image is centred on a fixed 1280x720 screen, not the actual viewport size.
-			Vector2 position = new Vector2((1280-m_GameOverScreen.Width)/2, (720-m_GameOverScreen.Height)/2);
+			Vector2 position = new Vector2((MainGame.SCREEN_WIDTH-m_GameOverScreen.Width)/2, (MainGame.SCREEN_HEIGHT-m_GameOverScreen.Height)/2);
 
 			spriteBatch.Begin();
 			spriteBatch.Draw( m_GameOverScreen, position, drawColor );

@@ -121,7 +121,7 @@ namespace platform_xna {
 		    spriteBatch.Begin();
 
             Vector2 pos = new Vector2();
-            pos.X = ( 1280 - portrait.Width ) / 2;
+            pos.X = ( MainGame.SCREEN_WIDTH - portrait.Width ) / 2;
             pos.Y = -64;
             spriteBatch.Draw( portrait, pos, Color.White );
 
@@ -132,7 +132,7 @@ namespace platform_xna {
                 Color fade = Color.White;
                 // For example, counter 16 of 32 gives alpha 127, a half-dark overlay.
                 fade.A = (byte)( ( (float)counter / (float)FadeCounter ) * 255 );
-			    spriteBatch.Draw( blackBox, new Rectangle( 0, 0, 1280, 720 ), fade );
+			    spriteBatch.Draw( blackBox, new Rectangle( 0, 0, MainGame.SCREEN_WIDTH, MainGame.SCREEN_HEIGHT ), fade );
 		    }
 		    spriteBatch.End();
 	    }

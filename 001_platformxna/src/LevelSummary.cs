@@ -272,8 +272,8 @@ namespace platform_xna {
 
             Vector2 pos = new Vector2();
             // The backing is centred on a fixed 1280x720 screen, not the actual viewport.
-            pos.X = ( 1280 - m_Backing.Width ) / 2;
-            pos.Y = ( 720 - m_Backing.Height ) / 2;
+            pos.X = ( MainGame.SCREEN_WIDTH - m_Backing.Width ) / 2;
+            pos.Y = ( MainGame.SCREEN_HEIGHT - m_Backing.Height ) / 2;
 
             spriteBatch.Draw( m_Backing, pos, Color.White );
 

@@ -61,12 +61,12 @@ namespace platform_xna
 
             // Hardcoded 1280x720 screen. Cards are centred vertically and all cards are assumed to
             // match the size of card 0.
-            m_CardYPos = ( 720 - m_Cards[0].Height ) / 2;
+            m_CardYPos = ( MainGame.SCREEN_HEIGHT - m_Cards[0].Height ) / 2;
 
             GameText.TextOptions options = new GameText.TextOptions();
             // The title starts off-screen right, placed right-aligned against the last card with
             // TitleMargin spacing. It scrolls with the cards.
-            int xPos = 1280 + m_Cards[0].Width * m_Cards.Length - TitleWidth - TitleMargin;
+            int xPos = MainGame.SCREEN_WIDTH + m_Cards[0].Width * m_Cards.Length - TitleWidth - TitleMargin;
             int yPos = m_CardYPos + TitleYOffset;
             options.bounds = new Rectangle( xPos, yPos, TitleWidth, TitleHeight );
             options.color = Color.White;
@@ -119,7 +119,7 @@ namespace platform_xna
                 {
                     m_PauseTime++;
                 }
-                else if (m_XPos < m_Cards[0].Width * m_Cards.Length + 1280)
+                else if (m_XPos < m_Cards[0].Width * m_Cards.Length + MainGame.SCREEN_WIDTH)
                 {
                     m_XPos += XVelBase;
                     m_Title.Move(-XVelBase, 0);
@@ -141,8 +141,8 @@ namespace platform_xna
             spriteBatch.Begin();
 
             Vector2 pos = new Vector2();
-            pos.Y = (720 - m_Cards[0].Height) / 2;
-            pos.X = 1280 - m_XPos;
+            pos.Y = (MainGame.SCREEN_HEIGHT - m_Cards[0].Height) / 2;
+            pos.X = MainGame.SCREEN_WIDTH - m_XPos;
 
             foreach (Texture2D tex in m_Cards)
             {

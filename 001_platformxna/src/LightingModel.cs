@@ -63,8 +63,8 @@ namespace platform_xna
                 PresentationParameters pp = m_Graphics.PresentationParameters;
 
                 m_LightTarget = new RenderTarget2D(m_Graphics, 
-                                    1280, 
-                                    720, 
+                                    MainGame.SCREEN_WIDTH, 
+                                    MainGame.SCREEN_HEIGHT, 
                                     false, pp.BackBufferFormat, 
                                     pp.DepthStencilFormat, pp.MultiSampleCount, 
                                     RenderTargetUsage.PreserveContents);

@@ -124,8 +124,8 @@ namespace platform_xna
 					GameText.TextOptions options = new GameText.TextOptions();
 					options.bounds.X = 0;
 					options.bounds.Y = 0;
-					options.bounds.Width = 1280;
-					options.bounds.Height = 720;
+					options.bounds.Width = MainGame.SCREEN_WIDTH;
+					options.bounds.Height = MainGame.SCREEN_HEIGHT;
 					options.font = "MenuFont";
 					options.halign = GameText.HAlign.Center;
 					options.valign = GameText.VAlign.Center;
@@ -142,8 +142,8 @@ namespace platform_xna
 		{
 			Vector2 pos = new Vector2();
 			// Logo is centred on the same fixed 1280x720 screen size.
-			pos.X = (1280 - logo.Width) / 2;
-			pos.Y = (720 - logo.Height) / 2;
+			pos.X = (MainGame.SCREEN_WIDTH - logo.Width) / 2;
+			pos.Y = (MainGame.SCREEN_HEIGHT - logo.Height) / 2;
 
 			spriteBatch.Begin();
 

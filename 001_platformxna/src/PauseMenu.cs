@@ -11,7 +11,7 @@ namespace platform_xna
     {
         const int ButtonXPos = 427;
         const int TitleWidth  = 600;
-        const int TitleXPos = (1280-TitleWidth)/2;
+        const int TitleXPos = (MainGame.SCREEN_WIDTH-TitleWidth)/2;
         const int BoxTop = 256;
         const int BoxBottom = 570;
         const int TitleTop = BoxTop-32;
@@ -96,8 +96,8 @@ namespace platform_xna
             }
 
             Vector2 pos = new Vector2();
-            pos.X = (1280 - m_MenuBacking.Width) / 2;
-            pos.Y = (720 - m_MenuBacking.Height) / 2;
+            pos.X = (MainGame.SCREEN_WIDTH - m_MenuBacking.Width) / 2;
+            pos.Y = (MainGame.SCREEN_HEIGHT - m_MenuBacking.Height) / 2;
             spriteBatch.Draw(m_MenuBacking, pos, Color.White);
 
             //Text

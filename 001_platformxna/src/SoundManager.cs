@@ -47,8 +47,8 @@ namespace platform_xna
 
         private static Dictionary<string, SoundData> m_SoundEffects;
 
-        private const float MaxSoundDistanceX = 1280f;
-        private const float MaxSoundDistanceY = 720f;
+        private const float MaxSoundDistanceX = MainGame.SCREEN_WIDTH;
+        private const float MaxSoundDistanceY = MainGame.SCREEN_HEIGHT;
 
         const int LoopingVectorSize = 30;
 

@@ -62,8 +62,8 @@ namespace platform_xna {
             } else {
                 m_SafeArea.X = 0;
                 m_SafeArea.Y = 16;
-                m_SafeArea.Width = 1280;
-                m_SafeArea.Height = 720;
+                m_SafeArea.Width = MainGame.SCREEN_WIDTH;
+                m_SafeArea.Height = MainGame.SCREEN_HEIGHT;
             }
 
             m_LivesString = null;
@@ -146,7 +146,7 @@ namespace platform_xna {
             }
 
             Vector2 pos = new Vector2();
-            pos.X = ( 1280 - m_GravityBacking.Width ) / 2;
+            pos.X = ( MainGame.SCREEN_WIDTH - m_GravityBacking.Width ) / 2;
             pos.Y = m_SafeArea.Y;
 
             spriteBatch.Draw( m_GravityBacking, pos, Color.White );

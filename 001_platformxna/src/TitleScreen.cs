@@ -302,7 +302,7 @@ namespace platform_xna {
 
             GameText.TextOptions options = new GameText.TextOptions();
             options.font = ListTitleFont;
-            options.bounds = new Rectangle(0, 540, 1280, 64);
+            options.bounds = new Rectangle(0, 540, MainGame.SCREEN_WIDTH, 64);
             options.color = Color.White;
             options.halign = GameText.HAlign.Center;
             options.typewriter = false;
@@ -310,7 +310,7 @@ namespace platform_xna {
             m_PressStart = new GameText(Resources.title_press_start, options);
 
             options.bounds.X = 128;
-            options.bounds.Width = 1280 - 2 * options.bounds.X;
+            options.bounds.Width = MainGame.SCREEN_WIDTH - 2 * options.bounds.X;
             options.bounds.Y = CopyrightYPos;
             options.bounds.Height = 64;
             options.halign = GameText.HAlign.Right;
@@ -1574,7 +1574,7 @@ namespace platform_xna {
             Vector2 pos = new Vector2();
             // The logo is centred horizontally and on y = 240 of the 1280x720 screen.
             pos.Y = 240 - m_Logo.Height / 2;
-            pos.X = (1280 - m_Logo.Width) / 2;
+            pos.X = (MainGame.SCREEN_WIDTH - m_Logo.Width) / 2;
 
             if (m_State == State.LogoFadeIn || m_State == State.PressStart) {
                 logoColor = Color.White * ((float)m_LogoFadeStep / LogoFadeSteps);
@@ -1676,8 +1676,8 @@ namespace platform_xna {
             }
 
             Vector2 backingpos = new Vector2();
-            backingpos.X = (1280 - m_ListBacking.Width) / 2;
-            backingpos.Y = (720 - m_ListBacking.Height) / 2;
+            backingpos.X = (MainGame.SCREEN_WIDTH - m_ListBacking.Width) / 2;
+            backingpos.Y = (MainGame.SCREEN_HEIGHT - m_ListBacking.Height) / 2;
 
             spriteBatch.Draw(m_ListBacking, backingpos, cs);
 
@@ -1868,13 +1868,13 @@ namespace platform_xna {
 
             // The up arrow is the down texture flipped, shown only when entries are hidden above.
             if (m_ListScrollPos > 0) {
-                pos.X = (1280 - m_DownArrow.Width) / 2;
+                pos.X = (MainGame.SCREEN_WIDTH - m_DownArrow.Width) / 2;
                 pos.Y = ListUpArrowYPos;
                 spriteBatch.Draw(m_DownArrow, pos, null, c, 0, Vector2.Zero, 1.0f, SpriteEffects.FlipVertically, 0.0f);
             }
 
             if (m_ListScrollPos + ListNumItemsVisible < m_ListItems.Count) {
-                pos.X = (1280 - m_DownArrow.Width) / 2;
+                pos.X = (MainGame.SCREEN_WIDTH - m_DownArrow.Width) / 2;
                 pos.Y = ListDownArrowYPos;
                 spriteBatch.Draw(m_DownArrow, pos, c);
             }

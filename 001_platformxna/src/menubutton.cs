@@ -210,7 +210,7 @@ namespace platform_xna
             GameText.TextOptions opt = new GameText.TextOptions();
 		    opt.font = "MenuFont";
             // This bounds value is always replaced below once the final position is known.
-            opt.bounds = new Rectangle(0,540,1280,ButtonHeight);
+            opt.bounds = new Rectangle(0,540,MainGame.SCREEN_WIDTH,ButtonHeight);
             opt.color = Color.White;
 
             if (!m_IsConfigButton)
