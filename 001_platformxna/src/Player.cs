@@ -816,7 +816,7 @@ namespace platform_xna
 
 	        // Knockback pushes away along the relative velocity of the hitter. A relative velocity
 	        // of zero pushes to the positive x side.
-	        float	objVX		= obj.m_VX - m_VX;
+	        float	relativeVX		= obj.m_VX - m_VX;
 
 	        m_HitStun	        = true;
 	        m_DamageInvincibility 	= true;
@@ -825,7 +825,7 @@ namespace platform_xna
             m_HitStunFlashCountdown         = HitStunFlashTime;
             m_HitStunFlashOff               = true;
 
-	        if (objVX >= 0f)
+	        if (relativeVX >= 0f)
             {
 		        m_HitStunVX = HitStunKnockbackX;
 	        }

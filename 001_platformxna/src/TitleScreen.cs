@@ -919,12 +919,12 @@ namespace platform_xna {
 
                 case LoadDataState.AskSignIn: {
                         if (m_ASyncResult.IsCompleted) {
-                            int? n = Guide.EndShowMessageBox(m_ASyncResult);
-                            if (n.HasValue) {
+                            int? button = Guide.EndShowMessageBox(m_ASyncResult);
+                            if (button.HasValue) {
                                 // Button 0 is the first entry of YesNoButtons, "yes". Any other
                                 // choice, including dismissing the box (null), goes on to load
                                 // without signing in.
-                                if (n.GetValueOrDefault() == 0 && n.HasValue) {
+                                if (button == 0) {
                                     m_LoadDataState = LoadDataState.ShowSignInPrompt;
                                     break;
                                 }
@@ -1207,13 +1207,13 @@ namespace platform_xna {
             // second pass fades it in. When nothing is current yet (first menu), the swap happens
             // at once, so only the fade-in is seen.
             if (m_MenuFading) {
-                bool update_menuup = false;
+                bool menu_changed = false;
                 // No current menu means this is the first menu after CreateMenus. Swap immediately
                 // instead of fading out an empty menu.
                 if (m_CurrentMenu == null) {
                     m_CurrentMenu = m_NextMenu;
                     m_NextMenu = null;
-                    update_menuup = true;
+                    menu_changed = true;
                     m_ListActive = m_CurrentMenu.hasList;
                 }
 
@@ -1223,7 +1223,7 @@ namespace platform_xna {
                     if (m_NextMenu != null) {
                         m_CurrentMenu = m_NextMenu;
                         m_NextMenu = null;
-                        update_menuup = true;
+                        menu_changed = true;
                         m_ListActive = m_CurrentMenu.hasList;
                     }
                     else {
@@ -1231,7 +1231,7 @@ namespace platform_xna {
                     }
                 }
 
-                if (update_menuup) {
+                if (menu_changed) {
                     GameText.TextOptions options = new GameText.TextOptions();
                     options.bounds.Width = ListItemTextWidth;
                     options.bounds.Height = ListItemTextHeight;
@@ -1548,7 +1548,6 @@ namespace platform_xna {
 
         void UpdateMenuColors() {
             // Only the highlight is set here; colour is applied per frame in DisplayMenu.
-            Color c = GetMenuFadeColor();
 
             for (int i = 0; i < m_CurrentMenu.items.Count; i++) {
                 if (m_MenuPos == i) {
@@ -1662,24 +1661,24 @@ namespace platform_xna {
             }
 
             Color c = GetMenuFadeColor();
-            Color cs;
+            Color backingColor;
             // The backing fades in with the first menu only. After the first fade it stays fully
             // opaque across later menu changes.
             if (m_MenuBackingVisible) {
-                cs = Color.White;
+                backingColor = Color.White;
             }
             else {
                 if (!m_MenuFading) {
                     m_MenuBackingVisible = true;
                 }
-                cs = c;
+                backingColor = c;
             }
 
             Vector2 backingpos = new Vector2();
             backingpos.X = (MainGame.SCREEN_WIDTH - m_ListBacking.Width) / 2;
             backingpos.Y = (MainGame.SCREEN_HEIGHT - m_ListBacking.Height) / 2;
 
-            spriteBatch.Draw(m_ListBacking, backingpos, cs);
+            spriteBatch.Draw(m_ListBacking, backingpos, backingColor);
 
             if (m_MenuTitle != null) {
                 m_MenuTitle.SetColor(c);
