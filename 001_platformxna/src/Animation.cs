@@ -437,7 +437,7 @@ namespace platform_xna
             return m_Depth;
         }
 
-        public void SetRotaton(float value)
+        public void SetRotation(float value)
         {
             m_Rotation = value;
         }

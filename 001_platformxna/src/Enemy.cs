@@ -1253,7 +1253,7 @@ namespace platform_xna
                 angle += GetAngle(0, 0, m_VX, m_VY);
             }
             NormalizeAngle(ref angle);
-            m_Animation.SetRotaton(MathHelper.ToRadians(angle));
+            m_Animation.SetRotation(MathHelper.ToRadians(angle));
         }
         /// <summary>
         /// The red flash is skipped when a tint is already applied, so that the tint is not

@@ -54,13 +54,13 @@ namespace platform_xna
         private const float HitStunKnockbackX				= 10f;
         private const float HitStunKnockbackY				= 8f;
         private const int HitStunFlashTime				= 12;
-        private const float HitStunfFlashAlphaLow			= 0.2f;
-        private const float HitStunfFlashAlphaHigh			= 0.75f;
+        private const float HitStunFlashAlphaLow			= 0.2f;
+        private const float HitStunFlashAlphaHigh			= 0.75f;
         private const float MinLandAnimationSpeed			= 8f;
         private const int NumRunShootFrames				= 30;
 
         public const int SHOT_COOLDOWN = 15;
-        public const float TurnDecelMultipler				= 1.5f;
+        public const float TurnDecelMultiplier				= 1.5f;
 
         private const int ShotYOffsetGravityDown		= -46;
         /// <summary>
@@ -320,15 +320,15 @@ namespace platform_xna
 			        if (GameInput.TestButtons(GameInput.GameButtons.Right))
                     {
 				        // Pressing against current motion applies a stronger braking force
-				        // (TurnDecelMultipler times PlayerDecel) and marks the frame as turning,
+				        // (TurnDecelMultiplier times PlayerDecel) and marks the frame as turning,
 				        // which selects the "turn" animation.
 				        if (m_VX >= 0f)
                         {
 					        accel = Config.PlayerAccel;
 				        }
-                        else if (m_VX <= TurnDecelMultipler * Config.PlayerDecel)
+                        else if (m_VX <= TurnDecelMultiplier * Config.PlayerDecel)
                         {
-					        accel = TurnDecelMultipler * -Config.PlayerDecel;
+					        accel = TurnDecelMultiplier * -Config.PlayerDecel;
 					        turning = true;
 				        }
                         else if (m_VX <= Config.PlayerDecel)
@@ -347,9 +347,9 @@ namespace platform_xna
                         {
 					        accel = -Config.PlayerAccel;
 				        }
-                        else if (m_VX >= TurnDecelMultipler * -Config.PlayerDecel)
+                        else if (m_VX >= TurnDecelMultiplier * -Config.PlayerDecel)
                         {
-					        accel = TurnDecelMultipler * Config.PlayerDecel;
+					        accel = TurnDecelMultiplier * Config.PlayerDecel;
 					        turning = true;
 				        }
                         else if (m_VX >= -Config.PlayerDecel)
@@ -467,11 +467,11 @@ namespace platform_xna
                 
                 if (m_HitStunFlashOff)
                 {
-                    m_Animation.SetAlpha(HitStunfFlashAlphaLow);
+                    m_Animation.SetAlpha(HitStunFlashAlphaLow);
                 }
                 else
                 {
-                    m_Animation.SetAlpha(HitStunfFlashAlphaHigh);
+                    m_Animation.SetAlpha(HitStunFlashAlphaHigh);
                 }
             }
             else
