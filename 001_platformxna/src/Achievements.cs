@@ -77,10 +77,10 @@ namespace platform_xna
                 {
                     if(v.scope == AchievementScope.Global)
                     {
-                        SaveVar var = new SaveVar();
-                        var.name = v.name;
-                        var.value = v.value;
-                        m_SaveVars.Add(var);
+                        SaveVar saveVar = new SaveVar();
+                        saveVar.name = v.name;
+                        saveVar.value = v.value;
+                        m_SaveVars.Add(saveVar);
                     }
                 }
                 foreach(string c in m_CompletedAchievements)
@@ -571,7 +571,7 @@ namespace platform_xna
             header.Height = NoticeHeight;
             // Scales the side piece to the 64-pixel notice height while keeping its aspect ratio.
             // A 32x64 texture stays 32 wide, and a 16x32 one becomes 32 wide.
-            sideBacking.Width = (int)((float)64 / m_StatusBackingSide.Height* m_StatusBackingSide.Width);
+            sideBacking.Width = (int)((float)NoticeHeight / m_StatusBackingSide.Height* m_StatusBackingSide.Width);
             sideBacking.X = header.X - sideBacking.Width;
             sideBacking.Y = header.Y;
             sideBacking.Height = NoticeHeight;

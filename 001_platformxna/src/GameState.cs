@@ -581,7 +581,7 @@ namespace platform_xna
             if (GameState.GetLevelHasCoins() )
             {
 		bool HasAllCoins = true;
-		for (int coin=1; coin <=3; coin++)
+		for (int coin=1; coin <= CoinsPerLevel; coin++)
 		{
 			// A coin counts if it was taken in this run or in any earlier saved run, so the
 			// achievement can be completed over several attempts.
@@ -628,7 +628,7 @@ namespace platform_xna
 	    // reset coins that were collected in this level
 	    if (GetLevelHasCoins())
 	    {
-              for (int coin=1; coin <=3; coin++)
+              for (int coin=1; coin <= CoinsPerLevel; coin++)
                   HasItemID[GetItemIDForCoin(coin)] = false; 
 	    }
 

@@ -54,7 +54,7 @@ namespace platform_xna
 
         private static List<LoopingData> m_LoopingData;
 
-        private const float BaseDistanceVolumneAdjust = 0.25f;
+        private const float BaseDistanceVolumeAdjust = 0.25f;
         /// <summary>
         /// Screen diagonal, about 1468.6 for 1280x720, which is the distance where volume reaches
         /// zero.
@@ -162,8 +162,8 @@ namespace platform_xna
             }
             else
             {
-                int num = Utility.RandomNumber(0, soundData.effects.Length);
-                data = soundData.effects[num];
+                int index = Utility.RandomNumber(0, soundData.effects.Length);
+                data = soundData.effects[index];
             }
 
             float pitch = 0.0f;
@@ -231,8 +231,8 @@ namespace platform_xna
             }
             else
             {
-                int num = Utility.RandomNumber(0, soundData.effects.Length);
-                data = soundData.effects[num];
+                int index = Utility.RandomNumber(0, soundData.effects.Length);
+                data = soundData.effects[index];
             }
 
             float pitch = 0.0f;
@@ -291,7 +291,7 @@ namespace platform_xna
             {
                 return 0f;
             }
-            float distFactor = 1.0f - distance / MaxSoundDistance + BaseDistanceVolumneAdjust;
+            float distFactor = 1.0f - distance / MaxSoundDistance + BaseDistanceVolumeAdjust;
             if (distFactor > 1.0f)
             {
                 distFactor = 1.0f;

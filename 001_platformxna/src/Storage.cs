@@ -77,7 +77,7 @@ namespace platform_xna
         /// Set when a background load or save throws, forcing the next NewPlayer call to reselect
         /// storage.
         /// </summary>
-        private static bool m_ReselectDoToError = false;
+        private static bool m_ReselectDueToError = false;
 
         private static Texture2D m_StatusBacking = null;
         private static Texture2D m_StatusBackingSide;
@@ -108,7 +108,7 @@ namespace platform_xna
 
             m_HasPlayerIndex = false;
             m_PlayerIndex = 0;
-            m_ReselectDoToError = false;
+            m_ReselectDueToError = false;
 
             m_ProfileChanged = new bool[MaxPlayerIndex];
             for (int i = 0; i < MaxPlayerIndex; i++)
@@ -178,7 +178,7 @@ namespace platform_xna
                 {
                     System.Console.WriteLine(e.Message);
                     m_LoadError = true;
-                    m_ReselectDoToError = true;
+                    m_ReselectDueToError = true;
                 }
 
                 try
@@ -191,7 +191,7 @@ namespace platform_xna
                 catch
                 {
                     m_SaveError = true;
-                    m_ReselectDoToError = true;
+                    m_ReselectDueToError = true;
                 }
 
                 if (m_BGThreadFinished)
@@ -514,7 +514,7 @@ namespace platform_xna
             {
                 if( playerIndex != m_PlayerIndex ||
                     m_ProfileChanged[(int)playerIndex] ||
-                    m_ReselectDoToError )
+                    m_ReselectDueToError )
                 {
                     reselect = true;
                 }
@@ -532,7 +532,7 @@ namespace platform_xna
                 m_HasPlayerIndex = true;
                 m_State = State.NeedStorage;
                 m_ProfileChanged[(int)playerIndex] = false;
-                m_ReselectDoToError = false;
+                m_ReselectDueToError = false;
             }
         }
 
@@ -560,7 +560,7 @@ namespace platform_xna
 
             // Side caps are scaled to the notice height while keeping their aspect ratio, e.g. a
             // 32x64 texture gives a 32 wide cap at height 64.
-            recHL.Width = (int) ((float) NoticeHeight / (float) m_StatusBackingSide.Height * (float) m_StatusBackingSide.Width);
+            recHL.Width = (int) ((float) NoticeHeight / m_StatusBackingSide.Height * m_StatusBackingSide.Width);
             recHL.X = recV.X - recHL.Width;
             recHL.Y = recV.Y;
             recHL.Height = NoticeHeight;
