@@ -32,11 +32,11 @@ namespace platform_xna
 			int i = 0;
 			while (i < length)
 			{
-				int num = datafile.Read( data, i, length - i );
+				int bytesRead = datafile.Read( data, i, length - i );
 				// If the stream ends early the constructor returns here, so the stream is not
 				// disposed and offset is left at its default of zero.
-				if (num <= 0) return;
-				i += num;
+				if (bytesRead <= 0) return;
+				i += bytesRead;
 			}
 
 			datafile.Dispose();

@@ -16,7 +16,7 @@ namespace platform_xna
 
         public override void Init(Room room) {
             base.Init(room);
-            m_BoundingBox = new BoundingBox(0, 0, 32, 32);
+            m_BoundingBox = new BoundingBox(0, 0, Room.TILE_SIZE, Room.TILE_SIZE);
             m_Floating = true;
             m_Solid = false;
             m_Heavy = false;
@@ -25,8 +25,7 @@ namespace platform_xna
         }
 
         public override void Process() {
-            MainGame mg = Game1.GetMainGame();
-            List<GameObject> objects = mg.GetObjects();
+            List<GameObject> objects = Game1.GetMainGame().GetObjects();
             foreach (GameObject obj in objects) {
                 if (obj != this &&
                     obj.IsSolid() && 

@@ -113,7 +113,7 @@ namespace platform_xna
                 // The slice removes the leading "Content/" (8 characters) and the ".xnb" extension
                 // (4 characters), giving a content-relative asset name.
                 string name = f.Substring(8, f.Length - 8 - 4);
-                AnimationData data = instance.Content.Load<AnimationData>(name);
+                instance.Content.Load<AnimationData>(name);
             }
 	}
 
@@ -123,7 +123,7 @@ namespace platform_xna
             foreach (string f in bgFiles)
             {
                 string name = f.Substring(8, f.Length - 8 - 4);
-                AnimationData data = instance.Content.Load<AnimationData>(name);
+                instance.Content.Load<AnimationData>(name);
             }
 	}
 
@@ -133,7 +133,7 @@ namespace platform_xna
             foreach (string f in fgFiles)
             {
                 string name = f.Substring(8, f.Length - 8 - 4);
-                AnimationData data = instance.Content.Load<AnimationData>(name);
+                instance.Content.Load<AnimationData>(name);
             }
 
 	}
@@ -144,7 +144,7 @@ namespace platform_xna
             foreach (string f in songFiles)
             {
                 string name = f.Substring(8, f.Length - 8 - 4);
-                Song song = instance.Content.Load<Song>(name);
+                instance.Content.Load<Song>(name);
             }
 	}
 

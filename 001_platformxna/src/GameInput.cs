@@ -44,7 +44,7 @@ namespace platform_xna
 
         public static void Init()
         {
-            currentState = lastState = GameButtons.Left - GameButtons.Left; // Empty state
+            currentState = lastState = 0; // Empty state
             activeController = PlayerIndex.One;
             hasActiveController = false;
         }
@@ -52,7 +52,7 @@ namespace platform_xna
         public static void PollInput()
         {
 	        lastState = currentState;
-	        currentState = GameButtons.Left - GameButtons.Left; // Empty state
+	        currentState = 0; // Empty state
             
             if (!hasActiveController)
             {

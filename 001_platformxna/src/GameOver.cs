@@ -71,14 +71,14 @@ namespace platform_xna
 
 						// drawColor is not set before the first Update, so a Display call made
 						// before then draws with its default value.
-						drawColor = new Color( 255, 255, 255, (int)(byte) alpha );
+						drawColor = new Color( 255, 255, 255, alpha );
 						}
 					else if (state == State.FADE_OUT)
 						{
 						int alpha = countdown*16;
 						if (alpha > 255) alpha = 255;
 
-						drawColor = new Color( 255, 255, 255, (int)(byte) alpha );
+						drawColor = new Color( 255, 255, 255, alpha );
 						}
 					}
 				// End of state, transition to next state

@@ -168,9 +168,9 @@ namespace platform_xna
                     }
                 }
             }
-            // Reduces to emitter with a partner; receivers and unpaired emitters never toggle and
-            // never turn solid.
-            if (m_IsEmitter && (!m_IsEmitter || m_Other != null))
+            // Only an emitter with a partner toggles; receivers and unpaired emitters never toggle
+            // and never turn solid.
+            if (m_IsEmitter && m_Other != null)
             {
                 m_LaserCounter--;
                 if (m_LaserCounter <= 0)
@@ -196,14 +196,14 @@ namespace platform_xna
                 {
                     Vector2 pos = new Vector2();
                     // Offset 16 starts the beam at the emitter's centre, half of a 32-pixel tile.
-                    pos.X = (int)(m_X - m_Room.GetCameraX()) + 16;
+                    pos.X = (int)(m_X - m_Room.GetCameraX()) + Utility.HalfTileWidth;
                     pos.Y = (int)(m_Y - m_Room.GetCameraY());
                     spriteBatch.Draw(m_BeamEnd, pos, null, Color.White, 0, Vector2.Zero, 1, SpriteEffects.None, LaserDepth);
 
                     m_LightDrawBox.X = (int)pos.X + m_BeamEnd.Width;
                     // The middle strip spans from just after the start cap to the receiver's
                     // centre less one cap width, so the mirrored end cap lands there.
-                    m_LightDrawBox.Width = (int)(m_Other.m_X - m_Room.GetCameraX() - m_LightDrawBox.X + 16 - m_BeamEnd.Width);
+                    m_LightDrawBox.Width = (int)(m_Other.m_X - m_Room.GetCameraX() - m_LightDrawBox.X + Utility.HalfTileWidth - m_BeamEnd.Width);
                     m_LightDrawBox.Y = (int)pos.Y;
                     m_LightDrawBox.Height = m_BeamMiddle.Height;
 
@@ -216,7 +216,7 @@ namespace platform_xna
                 {
                     Vector2 pos = new Vector2();
                     pos.X = (int)(m_X - m_Room.GetCameraX());
-                    pos.Y = (int)(m_Y - m_Room.GetCameraY()) + 16;
+                    pos.Y = (int)(m_Y - m_Room.GetCameraY()) + Utility.HalfTileWidth;
                     spriteBatch.Draw(m_BeamEndVert, pos, null, Color.White, 0, Vector2.Zero, 1, SpriteEffects.None, LaserDepth);
 
                     m_LightDrawBox.X = (int)pos.X;
@@ -224,7 +224,7 @@ namespace platform_xna
                     m_LightDrawBox.Y = (int)pos.Y + m_BeamEndVert.Height;
                     // The vertical strip runs to the receiver's centre and the flipped end cap is
                     // drawn beyond it, unlike the horizontal case.
-                    m_LightDrawBox.Height = (int)(m_Other.m_Y - m_Room.GetCameraY() + 16 - m_LightDrawBox.Y);
+                    m_LightDrawBox.Height = (int)(m_Other.m_Y - m_Room.GetCameraY() + Utility.HalfTileWidth - m_LightDrawBox.Y);
 
                     spriteBatch.Draw(m_BeamMiddleVert, m_LightDrawBox, null, Color.White, 0, Vector2.Zero, SpriteEffects.None, LaserDepth);
 

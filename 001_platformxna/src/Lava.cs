@@ -388,12 +388,12 @@ namespace platform_xna
 			}
 			else if ( obj is Player )
 			{
-				( (Player)obj ).GetHit( (GameObject)this, LavaDamage );
+				( (Player)obj ).GetHit( this, LavaDamage );
 				return false;
 			}
 			else if ( obj is Enemy )
 			{
-				( (Enemy)obj ).GetHit( (GameObject)this, LavaDamage );
+				( (Enemy)obj ).GetHit( this, LavaDamage );
 				return false;
 			}
 			else if ( obj is CollectibleItem )

@@ -131,7 +131,7 @@ namespace platform_xna {
 		    if( state != State.DISPLAY ) {
                 Color fade = Color.White;
                 // For example, counter 16 of 32 gives alpha 127, a half-dark overlay.
-                fade.A = (byte)( ( (float)counter / (float)FadeCounter ) * 255 );
+                fade.A = (byte)( ( (float)counter / FadeCounter ) * 255 );
 			    spriteBatch.Draw( blackBox, new Rectangle( 0, 0, MainGame.SCREEN_WIDTH, MainGame.SCREEN_HEIGHT ), fade );
 		    }
 		    spriteBatch.End();

@@ -236,14 +236,14 @@ namespace platform_xna {
 
                     // The saved best time is read as whole seconds and formatted like the target
                     // time.
-                    Int32 targetTime = GameState.SavedBestTime[GameState.CurrentLevel];
-                    Int32 targetTimeMins = targetTime / 60;
-                    Int32 targetTimeSecs = targetTime % 60;
-                    String timeString = targetTimeMins + ":";
-                    if( targetTimeSecs < 10 ) {
+                    Int32 bestTime = GameState.SavedBestTime[GameState.CurrentLevel];
+                    Int32 bestTimeMins = bestTime / 60;
+                    Int32 bestTimeSecs = bestTime % 60;
+                    String timeString = bestTimeMins + ":";
+                    if( bestTimeSecs < 10 ) {
                         timeString += "0";
                     }
-                    timeString += targetTimeSecs;
+                    timeString += bestTimeSecs;
 
                     options.halign = GameText.HAlign.Right;
                     text = new GameText( timeString, options );

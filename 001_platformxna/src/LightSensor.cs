@@ -107,18 +107,18 @@ public class LightSensor : GameObject
 
 				m_LightEnabled = true;
 
-				foreach (GameObject obj2 in objects)
+				foreach (GameObject other in objects)
 				{
-					if (obj2.IsActive() && obj2.IsSolid())
+					if (other.IsActive() && other.IsSolid())
 					{
-						BoundingBox obj2box = obj2.GetBoundingBox();
-						obj2box = obj2box.Translate( obj2.m_X, obj2.m_Y );
+						BoundingBox otherBox = other.GetBoundingBox();
+						otherBox = otherBox.Translate( other.m_X, other.m_Y );
 
 						// Any solid object that overlaps the beam's span blocks it, and the beam
 						// is cut at the leftmost such obstacle.
-						if (box.Collides( obj2box ))
+						if (box.Collides( otherBox ))
 						{
-							xmin = System.Math.Min( xmin, obj2box.x1 );
+							xmin = System.Math.Min( xmin, otherBox.x1 );
 							m_LightEnabled = false;
 						}
 					}

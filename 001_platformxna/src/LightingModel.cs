@@ -133,7 +133,7 @@ namespace platform_xna
                                         (p.GetBoundingBox().y1 + p.GetBoundingBox().y2) / 2;
             spriteBatch.Draw(m_Spotlight, pos, Color.White);
 
-            Rectangle src_rect = new Rectangle();
+            Rectangle dest_rect = new Rectangle();
 
             foreach (LightSource s in m_LightSources)
             {
@@ -151,17 +151,17 @@ namespace platform_xna
 
                         // The cone is drawn at a fixed 384x128; its offset is mirrored when the
                         // owning object is flipped.
-                        src_rect.Width = 384;
-                        src_rect.Height = 128;
+                        dest_rect.Width = 384;
+                        dest_rect.Height = 128;
                         pos.X = s.obj.m_X;
-                        pos.Y = s.obj.m_Y - src_rect.Height / 2;
+                        pos.Y = s.obj.m_Y - dest_rect.Height / 2;
                         SpriteEffects flip;
                         if (s.obj.m_HFlip)
                         {
                             flip = SpriteEffects.FlipHorizontally;
                             // When flipped the cone extends left of the object, so it moves back
                             // by its own width as well as the offset.
-                            pos.X -= src_rect.Width;
+                            pos.X -= dest_rect.Width;
                             pos.X -= s.x;
                         }
                         else
@@ -182,10 +182,10 @@ namespace platform_xna
                         pos.X -= m_Room.GetCameraX();
                         pos.Y -= m_Room.GetCameraY();
 
-                        src_rect.X = (int)pos.X;
-                        src_rect.Y = (int)pos.Y;
+                        dest_rect.X = (int)pos.X;
+                        dest_rect.Y = (int)pos.Y;
 
-                        spriteBatch.Draw(m_ConeH, src_rect, null, Color.White, 0, Vector2.Zero, flip, 0);
+                        spriteBatch.Draw(m_ConeH, dest_rect, null, Color.White, 0, Vector2.Zero, flip, 0);
                         break;
                 }
             }

@@ -77,7 +77,7 @@ namespace platform_xna
 					{
 						alpha = 255;
 					}
-					drawColor = new Color(0xFF, 0xFF, 0xFF, (int)(byte) alpha);
+					drawColor = new Color(0xFF, 0xFF, 0xFF, alpha);
 				}
 				else if (state == State.FADE_OUT)
 				{
@@ -90,7 +90,7 @@ namespace platform_xna
 						alpha = 255;
 					}
 
-					drawColor = new Color(0xFF, 0xFF, 0xFF, (int)(byte) alpha);
+					drawColor = new Color(0xFF, 0xFF, 0xFF, alpha);
 				}
 				else
 				{

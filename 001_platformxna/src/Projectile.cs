@@ -210,7 +210,7 @@ namespace platform_xna
 				}
 				else if ( m_DamageEnemies )
 				{
-					obj.GetHit( (GameObject)this, m_Damage );
+					obj.GetHit( this, m_Damage );
 					// Cleared so one shot can damage at most one enemy even if it overlaps several
 					// this frame.
 					m_DamageEnemies = false;
@@ -235,7 +235,7 @@ namespace platform_xna
 				{
 					if ( true == ( (MovableObject)obj ).IsDamagable() )
 					{
-						obj.GetHit( (GameObject)this );
+						obj.GetHit( this );
 					}
 					else
 					{
@@ -268,7 +268,7 @@ namespace platform_xna
 			{
 				if ( m_DamagePlayer && obj is Player )
 				{
-					obj.GetHit( (GameObject)this );
+					obj.GetHit( this );
 					result = false;
 				}
 			}

@@ -88,7 +88,7 @@ namespace platform_xna {
             pos.X = m_SafeArea.Right - stringSize.X - 6 - StatusHeight - 6;
             pos.Y = m_SafeArea.Y + ( StatusHeight - stringSize.Y ) / 2;
 
-            Rectangle location = new Rectangle( (Int32)pos.X - 6, m_SafeArea.Y - 4, (Int32)stringSize.X + 12 + StatusHeight + 6, 32 + 8 );
+            Rectangle location = new Rectangle( (Int32)pos.X - 6, m_SafeArea.Y - 4, (Int32)stringSize.X + 12 + StatusHeight + 6, StatusHeight + 8 );
             spriteBatch.Draw( m_StatusBacking, location, m_BackColor );
 
             Rectangle sideLocation = new Rectangle( location.X, location.Y, location.Width, location.Height );
@@ -151,11 +151,11 @@ namespace platform_xna {
 
             spriteBatch.Draw( m_GravityBacking, pos, Color.White );
             Int32 gravityMeter = m_Player.GetGravityMeter();
-            Int32 maxGlow = GameState.MaxEnergy;
+            Int32 maxEnergy = GameState.MaxEnergy;
 
             // The meter is scaled to 0..60. For example, a meter at half of MaxEnergy gives 30,
             // which is drawn as a split at (30+4)*4 = 136 px.
-            Int32 meterValue = ( 60 * gravityMeter ) / maxGlow;
+            Int32 meterValue = ( 60 * gravityMeter ) / maxEnergy;
 
             if( meterValue == 60 ) {
                 spriteBatch.Draw( m_Full, pos, Color.White );

@@ -149,7 +149,7 @@ namespace platform_xna
 		    {
 		        alpha = m_OrbPos/(float) OrbFadeTime;
 		    }
-		    else if (m_OrbPos > (OrbTrackEnd - 48))
+		    else if (m_OrbPos > (OrbTrackEnd - OrbFadeTime))
 		    {
                 alpha = (OrbTrackEnd - m_OrbPos) / (float)OrbFadeTime;
 		    }
@@ -165,7 +165,7 @@ namespace platform_xna
             Vector2 position = new Vector2(m_X, m_Y);
             // The colour is scaled rather than given an alpha only, which matches
             // premultiplied-alpha blending.
-            Color color = Color.White * (float)(m_Alpha / 255.0f);
+            Color color = Color.White * (m_Alpha / 255.0f);
 
             if (m_Active)
 		    {
@@ -181,7 +181,7 @@ namespace platform_xna
             if (!m_Active)
             {
                 // Inactive labels are dimmed but still follow the button's fade.
-                color = Color.DimGray * (float)(m_Alpha / 255.0f);
+                color = Color.DimGray * (m_Alpha / 255.0f);
             }
 
             m_Text.SetColor(color);

@@ -61,7 +61,7 @@ namespace antipole
             ObjectState prevState = GetState();
             ObjectState newState = UpdatePhysics();
 
-            bool clearedReflectLast = false;
+            bool reflectedThisFrame = false;
 
             if (m_xLocked)
             {
@@ -75,7 +75,7 @@ namespace antipole
                 if (!m_ReflectedLastFrame)
                 {
                     newState.m_VX = -newState.m_VX;
-                    clearedReflectLast = true;
+                    reflectedThisFrame = true;
                 }
                 else
                 {
@@ -87,13 +87,13 @@ namespace antipole
                 newState.m_VY = 0;
             }
 
-            m_ReflectedLastFrame = clearedReflectLast;
+            m_ReflectedLastFrame = reflectedThisFrame;
 
             SetState(newState);
 
-            // The left margin is a literal 128 while the other sides use
-            // OffscreenDeactiveDistance; there is no upper limit.
-            if (m_X < -128 || m_X > m_Room.GetWidth() + OffscreenDeactiveDistance || m_Y > m_Room.GetHeight() + OffscreenDeactiveDistance )
+            // The left, right and bottom margins are OffscreenDeactiveDistance; there is no upper
+            // limit.
+            if (m_X < -OffscreenDeactiveDistance || m_X > m_Room.GetWidth() + OffscreenDeactiveDistance || m_Y > m_Room.GetHeight() + OffscreenDeactiveDistance )
             {
                 m_Active = false;
                 return;

@@ -140,11 +140,11 @@ namespace antipole
                                 // Hitting bottom of crate, push it
                                 obj.Push(dx, dy, this);
 
-                                foreach (GameObject obj2 in objList)
+                                foreach (GameObject stackedObj in objList)
                                 {
-                                    if (obj2 != this && obj2.IsSolid() && obj2.IsActive() && !obj2.IsHeavy() && obj2 != obj && obj2.CollisionTest(obj, new Vector2(0, -1)))
+                                    if (stackedObj != this && stackedObj.IsSolid() && stackedObj.IsActive() && !stackedObj.IsHeavy() && stackedObj != obj && stackedObj.CollisionTest(obj, new Vector2(0, -1)))
                                     {
-                                        obj2.Push(dx, dy, obj);
+                                        stackedObj.Push(dx, dy, obj);
                                     }
                                 }
                             }
@@ -153,11 +153,11 @@ namespace antipole
                                 // Hitting top of crate, push it
                                 obj.Push(dx, dy, this);
 
-                                foreach (GameObject obj2 in objList)
+                                foreach (GameObject stackedObj in objList)
                                 {
-                                    if (obj2 != this && obj2.IsSolid() && obj2.IsActive() && !obj2.IsHeavy() && obj2 != obj && obj2.CollisionTest(obj, new Vector2(0, 1)))
+                                    if (stackedObj != this && stackedObj.IsSolid() && stackedObj.IsActive() && !stackedObj.IsHeavy() && stackedObj != obj && stackedObj.CollisionTest(obj, new Vector2(0, 1)))
                                     {
-                                        obj2.Push(dx, dy, obj);
+                                        stackedObj.Push(dx, dy, obj);
                                     }
                                 }
                             }
@@ -171,11 +171,11 @@ namespace antipole
                                 // Hitting bottom of crate, push it
                                 obj.Push(dx, dy, this);
 
-                                foreach (GameObject obj2 in objList)
+                                foreach (GameObject stackedObj in objList)
                                 {
-                                    if (obj2 != this && obj2.IsSolid() && obj2.IsActive() && !obj2.IsHeavy() && obj2 != obj && obj2.CollisionTest(obj, new Vector2(0, -dy + -1)))
+                                    if (stackedObj != this && stackedObj.IsSolid() && stackedObj.IsActive() && !stackedObj.IsHeavy() && stackedObj != obj && stackedObj.CollisionTest(obj, new Vector2(0, -dy + -1)))
                                     {
-                                        obj2.Push(dx, dy, obj);
+                                        stackedObj.Push(dx, dy, obj);
                                     }
                                 }
                             }
@@ -184,11 +184,11 @@ namespace antipole
                                 // Hitting top of crate, push it
                                 obj.Push(dx, dy, this);
 
-                                foreach (GameObject obj2 in objList)
+                                foreach (GameObject stackedObj in objList)
                                 {
-                                    if (obj2 != this && obj2.IsSolid() && obj2.IsActive() && !obj2.IsHeavy() && obj2 != obj && obj2.CollisionTest(obj, new Vector2(0, -dy + 1)))
+                                    if (stackedObj != this && stackedObj.IsSolid() && stackedObj.IsActive() && !stackedObj.IsHeavy() && stackedObj != obj && stackedObj.CollisionTest(obj, new Vector2(0, -dy + 1)))
                                     {
-                                        obj2.Push(dx, dy, obj);
+                                        stackedObj.Push(dx, dy, obj);
                                     }
                                 }
                             }
@@ -287,10 +287,10 @@ namespace antipole
 
             // Offsets are in 32 pixel tiles from the adjusted position. Pacing is enabled on an
             // axis only when its range is not empty, so zero offsets disable it.
-            m_LeftBounds = m_X - float.Parse(settings["left_offset"], System.Globalization.CultureInfo.InvariantCulture) * 32;
-            m_RightBounds = m_X + float.Parse(settings["right_offset"], System.Globalization.CultureInfo.InvariantCulture) * 32;
-            m_UpBounds = m_Y - float.Parse(settings["up_offset"], System.Globalization.CultureInfo.InvariantCulture) * 32;
-            m_DownBounds = m_Y + float.Parse(settings["down_offset"], System.Globalization.CultureInfo.InvariantCulture) * 32;
+            m_LeftBounds = m_X - float.Parse(settings["left_offset"], System.Globalization.CultureInfo.InvariantCulture) * Room.TILE_SIZE;
+            m_RightBounds = m_X + float.Parse(settings["right_offset"], System.Globalization.CultureInfo.InvariantCulture) * Room.TILE_SIZE;
+            m_UpBounds = m_Y - float.Parse(settings["up_offset"], System.Globalization.CultureInfo.InvariantCulture) * Room.TILE_SIZE;
+            m_DownBounds = m_Y + float.Parse(settings["down_offset"], System.Globalization.CultureInfo.InvariantCulture) * Room.TILE_SIZE;
 
             if (m_LeftBounds < m_RightBounds)
             {
